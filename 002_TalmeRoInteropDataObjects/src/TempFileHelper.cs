@@ -1,0 +1,117 @@
+using System.IO;
+
+namespace TalmeRo.Interop.DataObjects
+{
+  public static class TempFileHelper
+  {
+    /// <summary>
+    /// 259 is the MAX_PATH limit of 260 minus the terminating null.
+    /// </summary>
+    public const int MaxPathLength = 259;
+
+    public static string CopyToTempFile(string filename)
+    {
+      string uniqueTempFileName = GetUniqueTempFileName(filename);
+      if (!string.IsNullOrEmpty(uniqueTempFileName))
+      {
+        File.Copy(filename, uniqueTempFileName);
+      }
+      else
+      {
+        throw new IOException("Failed to copy file to temp file");
+      }
+      return uniqueTempFileName;
+    }
+
+    public static string SaveAsTempFile(string filename, string content)
+    {
+      string uniqueTempFileName = GetUniqueTempFileName(filename);
+      if (!string.IsNullOrEmpty(uniqueTempFileName))
+      {
+        File.WriteAllText(uniqueTempFileName, content);
+      }
+      else
+      {
+        throw new IOException("Failed to save string content to temp file");
+      }
+      return uniqueTempFileName;
+    }
+
+    public static string SaveAsTempFile(string filename, byte[] content)
+    {
+      string uniqueTempFileName = GetUniqueTempFileName(filename);
+      if (!string.IsNullOrEmpty(uniqueTempFileName))
+      {
+        File.WriteAllBytes(uniqueTempFileName, content);
+      }
+      else
+      {
+        throw new IOException("Failed to save byte content to temp file");
+      }
+      return uniqueTempFileName;
+    }
+
+    public static string SaveAsTempFile(string filename, Stream content)
+    {
+      string uniqueTempFileName = GetUniqueTempFileName(filename);
+      if (!string.IsNullOrEmpty(uniqueTempFileName))
+      {
+        // OpenWrite does not truncate, but the target name was just found not to exist.
+        using (FileStream fileStream = File.OpenWrite(uniqueTempFileName))
+        {
+          content.CopyTo(fileStream);
+        }
+      }
+      else
+      {
+        throw new IOException("Failed to save stream content to temp file");
+      }
+      return uniqueTempFileName;
+    }
+
+    /// <summary>
+    /// Appends "[0]", "[1]", and so on before the extension until the name is free. The check and
+    /// the later write are not atomic.
+    /// </summary>
+    private static string GetUniqueTempFileName(string filename)
+    {
+      string uniqueTempFilePath = GetTempFile(filename);
+      int count = 0;
+      string fileName = Path.GetDirectoryName(uniqueTempFilePath) + @"\" + Path.GetFileNameWithoutExtension(uniqueTempFilePath);
+      string extension = Path.GetExtension(uniqueTempFilePath);
+      while (File.Exists(uniqueTempFilePath))
+      {
+        uniqueTempFilePath = fileName + "[" + count + "]" + extension;
+        count++;
+      }
+      return uniqueTempFilePath;
+    }
+
+    public static string GetTempFile(string fileName)
+    {
+      return SafePath(Path.GetTempPath(), Path.GetFileName(fileName));
+    }
+
+    /// <summary>
+    /// Over-long paths are cut back to MaxPathLength, preferably by trimming the name part and
+    /// keeping the extension. If even that cannot fit, the result is returned unchanged.
+    /// </summary>
+    public static string SafePath(string directory, string fileName)
+    {
+      string result = Path.Combine(directory, fileName);
+      if (result.Length > MaxPathLength)
+      {
+        string fileNameWithoutExtension = Path.GetFileNameWithoutExtension(fileName);
+        if (MaxPathLength - (result.Length - fileNameWithoutExtension.Length) > 0)
+        {
+          result = Path.Combine(directory, fileNameWithoutExtension.Substring(0, MaxPathLength - (result.Length - fileNameWithoutExtension.Length)) + Path.GetExtension(fileName));
+        }
+        else if (MaxPathLength - (result.Length - fileName.Length) > 0)
+        {
+          result = Path.Combine(directory, fileName.Substring(0, MaxPathLength - (result.Length - fileName.Length)));
+        }
+      }
+      return result;
+    }
+  }
+}
