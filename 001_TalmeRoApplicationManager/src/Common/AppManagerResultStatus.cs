@@ -1,0 +1,9 @@
+namespace TalmeRo.ApplicationManager.Common
+{
+    public enum AppManagerResultStatus
+    {
+        Success,
+        FailedWithoutMutex,
+        TimeoutWaitingForMutex,
+    }
+}

@@ -1,0 +1,7 @@
+namespace TalmeRo.ApplicationManager.Common
+{
+    public interface IAppManagerUpgradeDetailsProvider
+    {
+        AppManagerUpgradeDetails GetDetails(object state);
+    }
+}
