@@ -21,6 +21,11 @@ fi
 # --- 005: sign-in service stand-in
 
 # --- 002: http.sys stand-in
+# stubs/HttpApi stands in for httpapi.dll; Mono finds it through the dllmap in
+# TalmeRo.Interop.DataObjects.dll.config and LD_LIBRARY_PATH.
+mkdir -p build
+gcc -shared -fPIC -O2 -o build/libhttpapi.so stubs/HttpApi/httpapi.c
+export LD_LIBRARY_PATH="$PWD/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 dotnet build Security.sln
 dotnet test Security.sln --no-build
