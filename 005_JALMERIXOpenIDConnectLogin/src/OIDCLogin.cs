@@ -383,7 +383,7 @@ namespace JALMERIX.OpenIDConnect.Login
                         Task timeoutTask = Task.Delay(5000, token);
                         try
                         {
-                            await Task.WhenAny(new Task[] { timeoutTask, flushTaskClientSide }).ConfigureAwait(false);
+                            await Task.WhenAny(new Task[] { timeoutTask, flushTaskServerSide }).ConfigureAwait(false);
                         }
                         catch (OperationCanceledException) { }
                         finally
