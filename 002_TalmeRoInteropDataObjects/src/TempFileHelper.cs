@@ -87,6 +87,22 @@ namespace TalmeRo.Interop.DataObjects
       return uniqueTempFilePath;
     }
 
+    /// <summary>
+    /// The file name with "[number]" before the extension, e.g. ("a", ".txt", 2) gives "a[2].txt".
+    /// pathLength is the length of the path that the name replaces the name of; the name part is
+    /// shortened by as much as that path plus the suffix would go past MaxPathLength.
+    /// </summary>
+    public static string GetNameWithNumericSuffix(string fileNameWithoutExtension, string extension, int number, int pathLength)
+    {
+      string suffix = "[" + number + "]";
+      int excess = pathLength + suffix.Length - MaxPathLength;
+      if (excess > 0 && excess < fileNameWithoutExtension.Length)
+      {
+        fileNameWithoutExtension = fileNameWithoutExtension.Substring(0, fileNameWithoutExtension.Length - excess);
+      }
+      return fileNameWithoutExtension + suffix + extension;
+    }
+
     public static string GetTempFile(string fileName)
     {
       return SafePath(Path.GetTempPath(), Path.GetFileName(fileName));

@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.IO;
 using System.Threading;
 using TalmeRo.IO;
-using TalmeRo.UI.Forms;
 
 namespace TalmeRo.Interop.DataObjects
 {

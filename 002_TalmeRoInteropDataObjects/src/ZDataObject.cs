@@ -6,6 +6,146 @@ using TalmeRo.Common;
 namespace TalmeRo.Interop.DataObjects
 {
   /// <summary>
+  /// A dropped or pasted data object: wraps an inner WinForms data object and answers for it,
+  /// with a caption and the notice to show the user (e.g. files left out for their size).
+  /// </summary>
+  public class ZDataObject : System.Windows.Forms.IDataObject, IDisposable
+  {
+    protected ZDataObject()
+      : this(new System.Windows.Forms.DataObject())
+    {
+    }
+
+    public ZDataObject(string format, object data)
+      : this(new System.Windows.Forms.DataObject(format, data))
+    {
+    }
+
+    private ZDataObject(System.Windows.Forms.IDataObject inner)
+    {
+      Inner = inner;
+    }
+
+    public System.Windows.Forms.IDataObject Inner { get; }
+
+    public string Caption { get; set; }
+
+    /// <summary>
+    /// Message for the user about this drop, or null when there is nothing to tell.
+    /// </summary>
+    public string InfoNeedsToBeNotified { get; set; }
+
+    public virtual bool SupportsEDocs => false;
+
+    /// <summary>
+    /// The dropped file when exactly one file is dropped, otherwise null.
+    /// </summary>
+    public string SingleFileDrop => GetData(System.Windows.Forms.DataFormats.FileDrop) is string[] files && files.Length == 1 ? files[0] : null;
+
+    /// <summary>
+    /// Wraps data: a WinForms data object is used as the inner object as it is, any other object
+    /// is stored under its own type's format. autoConvert as in DataObject.SetData: whether the
+    /// data may also be read in the formats it converts to.
+    /// </summary>
+    public static ZDataObject FromData(object data, bool autoConvert)
+    {
+      Argument.NotNull(data, nameof(data));
+      if (data is System.Windows.Forms.IDataObject dataObject)
+      {
+        return new ZDataObject(dataObject);
+      }
+
+      var inner = new System.Windows.Forms.DataObject();
+      inner.SetData(data.GetType().FullName, autoConvert, data);
+      return new ZDataObject(inner);
+    }
+
+    /// <summary>
+    /// An image in the Bitmap format with a caption; autoConvert as in FromData.
+    /// </summary>
+    public static ZDataObject FromDataWithCaption(System.Drawing.Image image, string caption, bool autoConvert)
+    {
+      Argument.NotNull(image, nameof(image));
+      var inner = new System.Windows.Forms.DataObject();
+      inner.SetData(System.Windows.Forms.DataFormats.Bitmap, autoConvert, image);
+      return new ZDataObject(inner) { Caption = caption };
+    }
+
+    /// <summary>
+    /// The message followed by one line per file name.
+    /// </summary>
+    protected static string GetLargeFileNotificationMessage(string message, ArrayList fileNames)
+    {
+      Argument.NotNull(fileNames, nameof(fileNames));
+      var lines = new List<string> { message };
+      foreach (var fileName in fileNames)
+      {
+        lines.Add(Convert.ToString(fileName, System.Globalization.CultureInfo.InvariantCulture));
+      }
+
+      return string.Join(Environment.NewLine, lines);
+    }
+
+    /// <summary>
+    /// True when the data holds a bitmap and no other kind of data (only the bitmap formats).
+    /// </summary>
+    public bool IsBitmapOnly()
+    {
+      var formats = GetFormats(false);
+      return formats.Length > 0 && Array.TrueForAll(formats, format =>
+        format == System.Windows.Forms.DataFormats.Bitmap
+        || format == System.Windows.Forms.DataFormats.Dib
+        || format == typeof(System.Drawing.Bitmap).FullName);
+    }
+
+    /// <summary>
+    /// The OLE (COM) view of the inner data object, for media that only it delivers (IStream,
+    /// IStorage); null when the inner object has none.
+    /// </summary>
+    public System.Runtime.InteropServices.ComTypes.IDataObject GetInnerOleDataObject()
+    {
+      return Inner as System.Runtime.InteropServices.ComTypes.IDataObject;
+    }
+
+    public object GetData(string format, bool autoConvert) => Inner.GetData(format, autoConvert);
+
+    public object GetData(string format) => Inner.GetData(format);
+
+    public object GetData(Type format) => Inner.GetData(format);
+
+    public void SetData(string format, bool autoConvert, object data) => Inner.SetData(format, autoConvert, data);
+
+    public void SetData(string format, object data) => Inner.SetData(format, data);
+
+    public void SetData(Type format, object data) => Inner.SetData(format, data);
+
+    public void SetData(object data) => Inner.SetData(data);
+
+    public bool GetDataPresent(string format, bool autoConvert) => Inner.GetDataPresent(format, autoConvert);
+
+    public bool GetDataPresent(string format) => Inner.GetDataPresent(format);
+
+    public bool GetDataPresent(Type format) => Inner.GetDataPresent(format);
+
+    public string[] GetFormats(bool autoConvert) => Inner.GetFormats(autoConvert);
+
+    public string[] GetFormats() => Inner.GetFormats();
+
+    public void Dispose()
+    {
+      Dispose(true);
+      GC.SuppressFinalize(this);
+    }
+
+    /// <summary>
+    /// Subclasses that own resources (files, images) release them here. Inner stays readable.
+    /// </summary>
+    protected virtual void Dispose(bool disposing)
+    {
+    }
+  }
+
+  /// <summary>
   /// Base for drops whose files are named by a file group descriptor, in either the wide or the
   /// ASCII format.
   /// </summary>
@@ -200,13 +340,13 @@ namespace TalmeRo.Interop.DataObjects
         try
         {
           var path = TalmeRo.IO.Temp.TempPath;
-          var outputFile = FileHelper.SafePath(path, nextDescriptorFile);
+          var outputFile = TempFileHelper.SafePath(path, nextDescriptorFile);
           var m = 2;
           // Numeric suffixes start at 2 and are checked only against files already written for
           // this drop, not against files already on disk.
           while (dataFiles.Contains(outputFile))
           {
-            var fileNameWithNumericSuffix = FileHelper.GetNameWithNumericSuffix(nonExtensionPart, ext, m, outputFile.Length);
+            var fileNameWithNumericSuffix = TempFileHelper.GetNameWithNumericSuffix(nonExtensionPart, ext, m, outputFile.Length);
             outputFile = System.IO.Path.Combine(path, fileNameWithNumericSuffix);
             m++;
           }
@@ -380,13 +520,13 @@ namespace TalmeRo.Interop.DataObjects
       Argument.NotNull(filename, "filename");
       Argument.NotNull(data, "data");
       Argument.NotNull(dataFiles, "dataFiles");
-      var outputFile = FileHelper.SafePath(basePath, filename);
+      var outputFile = TempFileHelper.SafePath(basePath, filename);
       var suffixNumber = 2;
       // Same suffixing as the IStorage path, starting at 2. The name is tested only against the
       // outputs collected so far.
       while (dataFiles.Contains(outputFile))
       {
-        var fileNameWithNumericSuffix = FileHelper.GetNameWithNumericSuffix(System.IO.Path.GetFileNameWithoutExtension(filename), System.IO.Path.GetExtension(filename), suffixNumber, outputFile.Length);
+        var fileNameWithNumericSuffix = TempFileHelper.GetNameWithNumericSuffix(System.IO.Path.GetFileNameWithoutExtension(filename), System.IO.Path.GetExtension(filename), suffixNumber, outputFile.Length);
         outputFile = System.IO.Path.Combine(basePath, fileNameWithNumericSuffix);
         suffixNumber++;
       }
