@@ -1,6 +1,7 @@
 using System;
 using System.IO.Pipelines;
 using System.IO.Pipes;
+using PipeOptions = System.IO.Pipes.PipeOptions;
 using Nerdbank.Streams;
 using StreamJsonRpc;
 using TalmeRo.ApplicationManager.Common;

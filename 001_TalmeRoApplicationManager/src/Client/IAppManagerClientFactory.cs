@@ -1,0 +1,9 @@
+using TalmeRo.ApplicationManager.Common;
+
+namespace TalmeRo.ApplicationManager.Client
+{
+    public interface IAppManagerClientFactory
+    {
+        IAppManager GetNewAppManager();
+    }
+}
