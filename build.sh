@@ -13,6 +13,30 @@ if [ "$(id -u)" = 0 ]; then
 fi
 
 # --- 003: PKCS#11 stand-in, SoftHSM2 token, pcscd
+# A SoftHSM2 token "Security Test" (user PIN 123456) holding an RSA key and its certificate, serial
+# 1A2B3C4D5E (CKA_ID 01), and another certificate written twice, serial 0B0C0D0E (IDs 02 and 03).
+# build/softhsm2/token_module.so is the chipset DLL stand-in (it defaults SOFTHSM2_CONF to this token);
+# the example and the tests copy it to System32/akisp11.dll. The signer certificate and its key also go
+# into Mono's CurrentUser My store. Keys are made once and kept, so the store does not fill up on reruns.
+T003="$PWD/build/softhsm2"
+mkdir -p "$T003" && rm -rf "$T003/tokens" && mkdir "$T003/tokens"
+printf 'directories.tokendir = %s/tokens\nobjectstore.backend = file\nlog.level = ERROR\n' "$T003" > "$T003/softhsm2.conf"
+gcc -shared -fPIC -Wall -I/usr/include/p11-kit-1 -DSOFTHSM2_DEFAULT_CONF="\"$T003/softhsm2.conf\"" \
+  -o "$T003/token_module.so" stubs/SoftHsmTokenModule/token_module.c -ldl
+SOFTHSM2_CONF="$T003/softhsm2.conf" softhsm2-util --init-token --free --label "Security Test" --pin 123456 --so-pin 12345678
+for c in signer:0x1A2B3C4D5E other:0x0B0C0D0E; do
+  [ -f "$T003/${c%%:*}.pem" ] || openssl req -x509 -newkey rsa:2048 -nodes -keyout "$T003/${c%%:*}.key" -out "$T003/${c%%:*}.pem" \
+    -subj "/CN=Security Test ${c%%:*}" -days 3650 -set_serial "${c#*:}" 2>/dev/null
+  openssl x509 -in "$T003/${c%%:*}.pem" -outform DER -out "$T003/${c%%:*}.der"
+done
+openssl pkcs8 -topk8 -nocrypt -in "$T003/signer.key" -outform DER -out "$T003/signer.key.der"
+p11w() { pkcs11-tool --module "$T003/token_module.so" --login --pin 123456 --write-object "$T003/$1" --type "$2" --id "$3" --label "$4" >/dev/null; }
+p11w signer.key.der privkey 01 signer && p11w signer.der cert 01 signer
+p11w other.der cert 02 other && p11w other.der cert 03 other-copy
+openssl pkcs12 -export -in "$T003/signer.pem" -inkey "$T003/signer.key" -passout pass:store \
+  -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -out "$T003/signer.p12"
+certmgr -add -c -p store My "$T003/signer.p12" >/dev/null && certmgr -importKey -c -p store My "$T003/signer.p12" >/dev/null
+pgrep -x pcscd >/dev/null || pcscd
 
 # --- 004: strong-name verification stand-in
 
