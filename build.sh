@@ -41,6 +41,25 @@ pgrep -x pcscd >/dev/null || pcscd
 # --- 004: strong-name verification stand-in
 
 # --- 001: App Manager service stand-ins
+# The App Manager service stand-in (stubs/AppManagerService), once plain (named pipe) and once legacy
+# (Remoting), run from a copy in build/ so that the solution build below leaves its files alone; they
+# register with the ServiceController stand-in and start the ProcessHost (built below) per call.
+# A rerun ends the ones that the previous run started.
+dotnet build stubs/AppManagerService/AppManagerService.csproj
+S001="${SERVICECONTROLLER_STANDIN_DIR:-${TMPDIR:-/tmp}/servicecontroller-standin}"
+for m in plain legacy; do
+  p=$(cat "build/appmanager-$m.pid" 2>/dev/null || true)
+  [ -n "$p" ] && grep -qs AppManagerService "/proc/$p/cmdline" && kill "$p"
+done
+rm -rf build/appmanager-service "$S001"/TalmeRo* && mkdir -p build
+cp -r stubs/AppManagerService/bin/Debug/net48 build/appmanager-service
+for m in plain legacy; do
+  mono build/appmanager-service/AppManagerService.exe $([ $m = legacy ] && echo --legacy) --host \
+    "$PWD/004_TalmeRoApplicationManagerProcess/bin/Debug/net10.0/TalmeRo.ApplicationManager.ProcessHost.dll" \
+    > "build/appmanager-$m.log" 2>&1 &
+  echo $! > "build/appmanager-$m.pid"
+done
+for i in $(seq 60); do [ "$(ls "$S001" 2>/dev/null | grep -c '^TalmeRo')" = 2 ] && break; sleep 1; done
 
 # --- 005: sign-in service stand-in
 
