@@ -114,7 +114,7 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
                     {
                         // https://stackoverflow.com/questions/29520096/scardcancel-blocks-net-vs-anonymous-c-code
                         // Note that this function can block in some situations.
-                        ThrowOnError(nameof(SCardReleaseContext), SCardCancel(contextPtr));
+                        ThrowOnError(nameof(SCardCancel), SCardCancel(contextPtr));
                     }
                     finally
                     {
