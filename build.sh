@@ -39,6 +39,8 @@ certmgr -add -c -p store My "$T003/signer.p12" >/dev/null && certmgr -importKey 
 pgrep -x pcscd >/dev/null || pcscd
 
 # --- 004: strong-name verification stand-in
+# mscoree.dll stand-in: the ProcessHost csproj copies it beside the host, where .NET looks for mscoree.dll.
+gcc -shared -fPIC -O2 -Wall -o stubs/Mscoree/mscoree.dll.so stubs/Mscoree/mscoree.c
 
 # --- 001: App Manager service stand-ins
 # The App Manager service stand-in (stubs/AppManagerService), once plain (named pipe) and once legacy
