@@ -17,7 +17,7 @@ fi
 # 1A2B3C4D5E (CKA_ID 01), and another certificate written twice, serial 0B0C0D0E (IDs 02 and 03).
 # build/softhsm2/token_module.so is the chipset DLL stand-in (it defaults SOFTHSM2_CONF to this token);
 # the example and the tests copy it to System32/akisp11.dll. The signer certificate and its key also go
-# into Mono's CurrentUser My store. Keys are made once and kept, so the store does not fill up on reruns.
+# into Mono's CurrentUser My store. Keys are made once and kept; an earlier signer in the store is replaced.
 T003="$PWD/build/softhsm2"
 mkdir -p "$T003" && rm -rf "$T003/tokens" && mkdir "$T003/tokens"
 printf 'directories.tokendir = %s/tokens\nobjectstore.backend = file\nlog.level = ERROR\n' "$T003" > "$T003/softhsm2.conf"
@@ -35,6 +35,8 @@ p11w signer.key.der privkey 01 signer && p11w signer.der cert 01 signer
 p11w other.der cert 02 other && p11w other.der cert 03 other-copy
 openssl pkcs12 -export -in "$T003/signer.pem" -inkey "$T003/signer.key" -passout pass:store \
   -keypbe PBE-SHA1-3DES -certpbe PBE-SHA1-3DES -macalg sha1 -out "$T003/signer.p12"
+certmgr -list -c My | awk '/Serial Number: *5E4D3C2B1A/ { s = 1 } s && /Unique Hash:/ { print $3; s = 0 }' |
+  while read -r h; do certmgr -del -c My "$h" >/dev/null; done  # an earlier run's signer (Mono shows the serial reversed)
 certmgr -add -c -p store My "$T003/signer.p12" >/dev/null && certmgr -importKey -c -p store My "$T003/signer.p12" >/dev/null
 pgrep -x pcscd >/dev/null || pcscd
 
