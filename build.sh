@@ -8,7 +8,7 @@ export MONO_IOMAP=all
 # Debian packages (as root; CI runs this on a new machine).
 if [ "$(id -u)" = 0 ]; then
   apt-get update
-  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel softhsm2 opensc pcscd gcc libp11-kit-dev libgdiplus
+  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel softhsm2 opensc pcscd gcc libp11-kit-dev libgdiplus xvfb
   command -v npm >/dev/null || DEBIAN_FRONTEND=noninteractive apt-get install -y nodejs npm
 fi
 
@@ -73,6 +73,15 @@ for i in $(seq 60); do [ "$(ls "$S001" 2>/dev/null | grep -c '^TalmeRo')" = 2 ] 
 mkdir -p build
 gcc -shared -fPIC -O2 -o build/libhttpapi.so stubs/HttpApi/httpapi.c
 export LD_LIBRARY_PATH="$PWD/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
+
+# --- 002: data objects
+# Mono's WinForms registers custom clipboard formats (FileGroupDescriptorW, FileContents, the Chromium
+# format) through its X11 driver, so the data object tests need a display: a virtual one (Xvfb).
+if [ -z "${DISPLAY:-}" ]; then
+  [ -e /tmp/.X11-unix/X57 ] || { Xvfb :57 -nolisten tcp >/dev/null 2>&1 & }
+  export DISPLAY=:57
+  for _ in $(seq 50); do [ -e /tmp/.X11-unix/X57 ] && break; sleep 0.1; done
+fi
 
 dotnet build Security.sln
 dotnet test Security.sln --no-build
