@@ -10,6 +10,7 @@
 #include <stdlib.h>
 #include <unistd.h>
 #include <fcntl.h>
+#include <spawn.h>
 #include <sys/wait.h>
 
 #define E_FAIL ((int32_t)0x80004005)
@@ -46,20 +47,20 @@ int32_t StrongNameSignatureVerificationFromImage(const uint8_t *pbBase, uint32_t
     }
     close(fd);
 
-    pid_t pid = fork();
-    if (pid == 0)
-    {
-        int devnull = open("/dev/null", O_RDWR);
-        dup2(devnull, 0);
-        dup2(devnull, 1);
-        dup2(devnull, 2);
-        execlp("sn", "sn", "-q", "-vf", path, (char *)NULL);
-        _exit(127);
-    }
+    /* posix_spawnp rather than fork: the caller is a multithreaded .NET process. */
+    posix_spawn_file_actions_t actions;
+    posix_spawn_file_actions_init(&actions);
+    for (int stdfd = 0; stdfd <= 2; stdfd++)
+        posix_spawn_file_actions_addopen(&actions, stdfd, "/dev/null", O_RDWR, 0);
+    char *argv[] = {"sn", "-q", "-vf", path, NULL};
+    extern char **environ;
+    pid_t pid = -1;
+    int spawned = posix_spawnp(&pid, "sn", &actions, NULL, argv, environ);
+    posix_spawn_file_actions_destroy(&actions);
 
     int status = 0;
     int32_t hr = 0;
-    if (pid < 0 || waitpid(pid, &status, 0) < 0 || !WIFEXITED(status) || WEXITSTATUS(status) == 127)
+    if (spawned != 0 || waitpid(pid, &status, 0) < 0 || !WIFEXITED(status) || WEXITSTATUS(status) == 127)
         hr = E_FAIL; /* sn could not be run: the check did not happen */
     else
         *pfWasVerified = WEXITSTATUS(status) == 0;
