@@ -1,7 +1,8 @@
 // Stand-in for System.ServiceProcess.ServiceController of the Windows service control manager, whose
 // Mono version throws NotImplementedException. A service counts as installed when a stand-in service
 // has registered under its name (a file named after the service holding its process id in
-// ServiceRegistry.Folder), Running while that process is alive and Stopped once it is gone.
+// ServiceRegistry.Folder), Running while that process is alive and Stopped once it is gone (read from
+// /proc, as this stand-in runs on Linux).
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
@@ -72,13 +73,17 @@ namespace System.ServiceProcess
             File.WriteAllText(Path.Combine(Folder, serviceName), Process.GetCurrentProcess().Id.ToString());
         }
 
+        /// <summary>
+        /// True while the process runs; one that has ended but is not yet reaped (state Z) is gone too.
+        /// </summary>
         internal static bool IsAlive(int processId)
         {
             try
             {
-                return !Process.GetProcessById(processId).HasExited;
+                var stat = File.ReadAllText(Path.Combine("/proc", processId.ToString(), "stat"));
+                return stat.Substring(stat.LastIndexOf(')') + 2, 1) != "Z";
             }
-            catch (ArgumentException)
+            catch (IOException)
             {
                 return false;
             }
