@@ -119,7 +119,7 @@ namespace TalmeRo.Interop.DataObjects
             {
                 case DragType.Email:
                     attachmentPath = EmailDataObject.Parse(Content).LatestItemIds
-                        .SelectMany(msgId => helper.DownloadMail(msgId).GetAwaiter().GetResult());
+                        .SelectMany(msgId => helper.DownloadMail(msgId).GetAwaiter().GetResult()).ToList();
                     break;
 
                 case DragType.OneDriveFile:

@@ -115,7 +115,9 @@ namespace TalmeRo.Interop.DataObjects.Tests
       using (var drop = drag.CreateDataObject())
       {
         var file = drop.SingleFileDrop;
-        Assert.StartsWith(nameStart ?? GraphClientHelper.SanitizeInvalidFileNameChars(subject), Path.GetFileName(file.Replace('\\', '/')));
+        var name = Path.GetFileName(file.Replace('\\', '/'));
+        // A mail is downloaded once, to a file named after its subject (the subject is new).
+        Assert.True(nameStart == null ? name == GraphClientHelper.SanitizeInvalidFileNameChars(subject) + ".eml" : name.StartsWith(nameStart), name);
         Assert.Contains(content ?? "Subject: " + subject, File.ReadAllText(file));
       }
     }
