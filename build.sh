@@ -66,6 +66,8 @@ done
 for i in $(seq 60); do [ "$(ls "$S001" 2>/dev/null | grep -c '^TalmeRo')" = 2 ] && break; sleep 1; done
 
 # --- 005: sign-in service stand-in
+# oidc-provider for the tests; they start it themselves (node server.mjs PORT) on a free loopback port.
+(cd stubs/OidcSignIn && npm ci --no-audit --no-fund)
 
 # --- 002: http.sys stand-in
 # stubs/HttpApi stands in for httpapi.dll; Mono finds it through the dllmap in
