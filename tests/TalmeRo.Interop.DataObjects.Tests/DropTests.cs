@@ -194,6 +194,7 @@ namespace TalmeRo.Interop.DataObjects.Tests
       };
       Assert.Equal(new[] { name, "[0].txt", "[1].txt", "[2].txt" }, new[] { Path.GetFileName(paths[0]), paths[1].Substring(paths[1].Length - 7), paths[2].Substring(paths[2].Length - 7), paths[3].Substring(paths[3].Length - 7) });
       Assert.All(paths, p => Assert.Equal("abc", File.ReadAllText(p)));
+      Array.ForEach(paths, File.Delete);
     }
 
     [Theory]

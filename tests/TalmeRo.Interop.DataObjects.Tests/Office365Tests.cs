@@ -13,7 +13,7 @@ namespace TalmeRo.Interop.DataObjects.Tests
 {
   // Office 365 drags and transfers, answered by the Graph stand-in (stubs/MicrosoftGraph) from a new
   // tenant folder per test. The tests of this class run one after another (one environment variable).
-  public class Office365Tests
+  public class Office365Tests : IDisposable
   {
     private const string Drive = "https://tenant-my.sharepoint.com/personal/user_tenant_com/Documents/";
     private readonly string tenant = Path.Combine(TalmeRo.IO.Temp.TempPath, "tenant" + Guid.NewGuid().ToString("N"));
@@ -27,6 +27,8 @@ namespace TalmeRo.Interop.DataObjects.Tests
       File.WriteAllText(Path.Combine(tenant, "drive", "Übersicht Q1.txt"), "report");
       NewMail(subject).WriteTo(Path.Combine(tenant, "mailbox", "msg1.eml"));
     }
+
+    public void Dispose() => Directory.Delete(tenant, true);
 
     private static MimeMessage NewMail(string subject)
     {
