@@ -163,7 +163,7 @@ namespace TalmeRo.Interop.DataObjects.Tests
       Assert.Matches(@"/a%20b%231\.\w{8}\.\w{3}\.txt$", text);
       for (var i = 0; i < 50 && File.Exists(old); i++) await Task.Delay(100);
       Assert.False(File.Exists(old));
-      Assert.Equal(5, Directory.GetFiles(folder).Length + 1);
+      Assert.Equal(4, Directory.GetFiles(folder).Length);
       var old2 = Old("old2.txt");
       await helper.Upload("c.txt", new MemoryStream(new byte[1]), CancellationToken.None);
       await Task.Delay(1000);
