@@ -68,7 +68,7 @@ namespace JALMERIX.OpenIDConnect.Login
             //protect data in memory whilst writing to disk to delay chance of decryption in the event of physical memory swap
 
             Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using (FileStream fileStream = new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read))
+            using (FileStream fileStream = new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read))
             {
                 var protectedData = ProtectedData.Protect(
                     data,
@@ -89,7 +89,7 @@ namespace JALMERIX.OpenIDConnect.Login
             //protect data in memory whilst writing to disk to delay chance of decryption in the event of physical memory swap
             using (FileStream fileStream = await Task.Run(() => {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                return new FileStream(path, FileMode.OpenOrCreate, FileAccess.ReadWrite, FileShare.Read);
+                return new FileStream(path, FileMode.Create, FileAccess.ReadWrite, FileShare.Read);
             }))
             {
                 var protectedData = ProtectedData.Protect(

@@ -11,7 +11,8 @@ internal static class Program
 {
     private static int Main(string[] args)
     {
-        if (args.Length < 2)
+        OIDCLoginRequestMessage.LoginPrompt prompt = default;
+        if (args.Length < 2 || args.Length > 2 && !Enum.TryParse(args[2], true, out prompt))
         {
             Console.Error.WriteLine("usage: OidcLoginExample.exe AUTHORITY CLIENT_ID [PROMPT] [BROWSER COMMAND...]");
             return 2;
@@ -20,7 +21,7 @@ internal static class Program
         {
             Authority = args[0],
             ClientID = args[1],
-            Prompt = args.Length > 2 ? (OIDCLoginRequestMessage.LoginPrompt)Enum.Parse(typeof(OIDCLoginRequestMessage.LoginPrompt), args[2], true) : default,
+            Prompt = prompt,
             Scopes = { "openid", "profile", "offline_access" },
             TimeoutSeconds = 60
         };

@@ -64,6 +64,12 @@ namespace JALMERIX.OpenIDConnect.Login.Tests
                 File.Delete(path);
                 await CryptProtectFile.EncryptAndStoreDataAsync(path, data);
                 Assert.Equal(data, CryptProtectFile.DecryptAndRetrieveData(path));
+                // a shorter value replaces a longer one whole
+                CryptProtectFile.EncryptAndStoreData(path, data.Take(10).ToArray());
+                Assert.Equal(data.Take(10), CryptProtectFile.DecryptAndRetrieveData(path));
+                await CryptProtectFile.EncryptAndStoreDataAsync(path, data);
+                await CryptProtectFile.EncryptAndStoreDataAsync(path, data.Take(20).ToArray());
+                Assert.Equal(data.Take(20), CryptProtectFile.DecryptAndRetrieveData(path));
 
                 byte[] tooLarge = new byte[CryptProtectFile.DATALIMIT + 1];
                 Assert.Throws<IOException>(() => CryptProtectFile.EncryptAndStoreData(path, tooLarge));

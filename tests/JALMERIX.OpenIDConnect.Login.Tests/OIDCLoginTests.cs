@@ -99,8 +99,9 @@ namespace JALMERIX.OpenIDConnect.Login.Tests
         [Fact]
         public async Task UnusableStoredToken_FallsBackToBrowser()
         {
-            CryptProtectFile.EncryptAndStoreData(tokenPath, Encoding.Unicode.GetBytes("not-a-refresh-token-of-this-provider"));
+            CryptProtectFile.EncryptAndStoreData(tokenPath, Encoding.Unicode.GetBytes(new string('x', 500)));
 
+            AssertSuccess(await Login().PerformLoginAsync(Request()));
             AssertSuccess(await Login().PerformLoginAsync(Request()));
 
             Assert.Single(launched);
@@ -129,7 +130,8 @@ namespace JALMERIX.OpenIDConnect.Login.Tests
         {
             var cts = new CancellationTokenSource();
             OIDCLoginRequestMessage request = Request(what == "provider error" ? OIDCLoginRequestMessage.LoginPrompt.None : OIDCLoginRequestMessage.LoginPrompt.Default);
-            request.TimeoutSeconds = 1;
+            if (what != "provider error")
+                request.TimeoutSeconds = 1;
             OIDCWebLauncher launcher = what == "cancel" ? url => cts.Cancel() : what == "timeout" ? url => { } : (OIDCWebLauncher)Browser;
 
             OIDCLoginResponseMessage response = await Login(launcher).PerformLoginAsync(request, cts.Token);
