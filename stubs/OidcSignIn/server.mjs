@@ -27,7 +27,8 @@ const provider = new Provider(`http://127.0.0.1:${port}`, {
   claims: { openid: ['sub'], profile: ['name'], email: ['email'] },
   findAccount: (ctx, id) => ({ accountId: id, claims: () => ({ sub: id, name: 'Test User', email: 'test.user@example.org' }) }),
   features: { devInteractions: { enabled: false } },
-  // Like hosted providers, refresh tokens for offline_access without also requiring prompt=consent.
+  // A refresh token with every code grant: oidc-provider keeps offline_access only beside prompt=consent,
+  // which hosted providers do not ask for (and the library sends a prompt only when one is forced).
   issueRefreshToken: (ctx, client, code) => client.grantTypeAllowed('refresh_token') && code.scopes.has('openid'),
   expiresWithSession: () => false,
 });
