@@ -12,7 +12,7 @@ namespace JALMERIX.OpenIDConnect.Login
             LoginFailed
         }
 
-        public bool Success { get; set; }
+        public bool Success => Error == null;
 
         public string IdentityToken { get; set; }
 
@@ -28,12 +28,12 @@ namespace JALMERIX.OpenIDConnect.Login
 
         public static OIDCLoginResponseMessage CreateSuccessResponse(string identityToken, string accessToken, DateTimeOffset expiration)
         {
-            return new OIDCLoginResponseMessage { Success = true, IdentityToken = identityToken, AccessToken = accessToken, AccessTokenExpiration = expiration };
+            return new OIDCLoginResponseMessage { IdentityToken = identityToken, AccessToken = accessToken, AccessTokenExpiration = expiration };
         }
 
         public static OIDCLoginResponseMessage CreateFailedResponse(ErrorType errorType, string error, string description)
         {
-            return new OIDCLoginResponseMessage { Success = false, Error = errorType, ErrorMessage = error, ErrorDescription = description };
+            return new OIDCLoginResponseMessage { Error = errorType, ErrorMessage = error, ErrorDescription = description };
         }
     }
 }
