@@ -79,11 +79,13 @@ export LD_LIBRARY_PATH="$PWD/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 # --- 002: data objects
 # Mono's WinForms registers custom clipboard formats (FileGroupDescriptorW, FileContents, the Chromium
 # format) through its X11 driver, so the data object tests need a display: a virtual one (Xvfb).
-if [ -z "${DISPLAY:-}" ]; then
-  [ -e /tmp/.X11-unix/X57 ] || { Xvfb :57 -nolisten tcp >/dev/null 2>&1 & }
-  export DISPLAY=:57
-  for _ in $(seq 50); do [ -e /tmp/.X11-unix/X57 ] && break; sleep 0.1; done
-fi
+# Xvfb picks a free display itself and writes its number once it accepts connections (a socket
+# left in /tmp/.X11-unix by a server that is gone does not count).
+rm -f build/xvfb-display
+Xvfb -displayfd 3 -nolisten tcp 3>build/xvfb-display 2>build/xvfb.log &
+for _ in $(seq 100); do [ -s build/xvfb-display ] && break; sleep 0.1; done
+[ -s build/xvfb-display ] || { cat build/xvfb.log; echo "Xvfb did not start" >&2; exit 1; }
+export DISPLAY=":$(cat build/xvfb-display)"
 
 dotnet build Security.sln
 dotnet test Security.sln --no-build
