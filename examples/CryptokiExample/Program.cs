@@ -18,6 +18,9 @@ namespace CryptokiExample
         {
             var server = new CryptoApiServer();
             ICryptoApi api = new CryptoApiClient(request => server.ExecuteBinary(request));
+            byte[] serial = null;
+            if (new[] { "certificate", "sign", "store-sign" }.Contains(args.FirstOrDefault()) && !Pkcs11Utils.TryGetHexValue(args.ElementAtOrDefault(1), out serial))
+                return Usage(1);
             try
             {
                 switch (args.FirstOrDefault())
@@ -33,7 +36,7 @@ namespace CryptokiExample
                             Print(info);
                         break;
                     case "certificate":
-                        CertificateInfo found = api.GetCertificateFromToken(Chipset.AKIS, Hex(args[1]));
+                        CertificateInfo found = api.GetCertificateFromToken(Chipset.AKIS, serial);
                         if (found == null)
                             Console.WriteLine("No certificate with serial number " + args[1] + ".");
                         else
@@ -43,8 +46,8 @@ namespace CryptokiExample
                         // CKM_RSA_PKCS signs what it is given: the caller hands it a SHA-256 DigestInfo.
                         byte[] hash = api.Sha256(Encoding.UTF8.GetBytes(args[2]));
                         byte[] digestInfo = new byte[] { 0x30, 0x31, 0x30, 0x0d, 0x06, 0x09, 0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x01, 0x05, 0x00, 0x04, 0x20 }.Concat(hash).ToArray();
-                        byte[] signature = api.SignWithToken(Chipset.AKIS, args[3], Hex(args[1]), digestInfo);
-                        var certificate = new X509Certificate2(api.GetCertificateFromToken(Chipset.AKIS, Hex(args[1])).Content);
+                        byte[] signature = api.SignWithToken(Chipset.AKIS, args[3], serial, digestInfo);
+                        var certificate = new X509Certificate2(api.GetCertificateFromToken(Chipset.AKIS, serial).Content);
                         Console.WriteLine(Convert.ToBase64String(signature));
                         Console.WriteLine("Verifies with the certificate: " + certificate.GetRSAPublicKey().VerifyHash(hash, signature, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
                         break;
@@ -59,12 +62,10 @@ namespace CryptokiExample
                             Print(info);
                         break;
                     case "store-sign":
-                        Console.WriteLine(Convert.ToBase64String(api.SignWithWindowsCertificateStore(Hex(args[1]), Encoding.UTF8.GetBytes(args[2]))));
+                        Console.WriteLine(Convert.ToBase64String(api.SignWithWindowsCertificateStore(serial, Encoding.UTF8.GetBytes(args[2]))));
                         break;
                     default:
-                        Console.WriteLine("Usage: CryptokiExample info | sha256 TEXT | certificates [LIBRARY] | certificate SERIAL | sign SERIAL TEXT PIN");
-                        Console.WriteLine("                       | xades FILE SERIAL PIN | icegate FILE SERIAL PIN | store | store-sign SERIAL TEXT");
-                        return 2;
+                        return Usage(2);
                 }
                 return 0;
             }
@@ -75,9 +76,11 @@ namespace CryptokiExample
             }
         }
 
-        private static byte[] Hex(string serialNumber)
+        private static int Usage(int exitCode)
         {
-            return Enumerable.Range(0, serialNumber.Length / 2).Select(i => Convert.ToByte(serialNumber.Substring(i * 2, 2), 16)).ToArray();
+            Console.WriteLine("Usage: CryptokiExample info | sha256 TEXT | certificates [LIBRARY] | certificate SERIAL | sign SERIAL TEXT PIN");
+            Console.WriteLine("                       | xades FILE SERIAL PIN | icegate FILE SERIAL PIN | store | store-sign SERIAL TEXT");
+            return exitCode;
         }
 
         private static void Print(CertificateInfo info)

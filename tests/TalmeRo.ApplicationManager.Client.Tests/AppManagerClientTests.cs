@@ -126,6 +126,9 @@ namespace TalmeRo.ApplicationManager.Client.Tests
             using (var client = new AppManagerClient(configuration))
             {
                 Assert.Equal(new Version(2, 5, 0, 0), client.GetVersionNumber());
+                var ex = Assert.Throws<AppManagerRemotingException>(() => client.Invoke(typeof(Counter).Assembly.Location, typeof(Counter).FullName, null, new MutexRequest()));
+                var serviceName = legacyExpected == true ? defaults.LegacyServiceShortName : defaults.ServiceLongName;
+                Assert.Equal($"AppManager Windows Service [{serviceName}] is [Running].", ex.Message);
             }
         }
 

@@ -17,7 +17,7 @@ namespace TalmeRo.ApplicationManager.Client
 
         public string TargetServiceShortName => this.ServiceConfiguration.LegacyServiceShortName;
 
-        public string TargetServiceLongName => this.ServiceConfiguration.ServiceLongName;
+        public string TargetServiceLongName => this.ServiceConfiguration.LegacyServiceShortName;
 
         public IAppManager GetServer()
         {
