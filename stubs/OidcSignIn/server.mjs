@@ -4,7 +4,7 @@
 // `curl -sL -b /dev/null`) only has to follow redirects.
 // Usage: node server.mjs PORT   (listens on 127.0.0.1:PORT, issuer http://127.0.0.1:PORT)
 import { generateKeyPairSync, randomBytes } from 'node:crypto';
-import Provider from 'oidc-provider';
+import Provider, { interactionPolicy } from 'oidc-provider';
 
 const port = Number(process.argv[2]);
 if (!port) {
@@ -12,6 +12,9 @@ if (!port) {
   process.exit(2);
 }
 const USER = 'test-user';
+// prompt=select_account (which hosted providers accept) as a prompt of its own, asked before login.
+const policy = interactionPolicy.base();
+policy.add(new interactionPolicy.Prompt({ name: 'select_account', requestable: true }), 0);
 
 const provider = new Provider(`http://127.0.0.1:${port}`, {
   clients: [{
@@ -27,13 +30,14 @@ const provider = new Provider(`http://127.0.0.1:${port}`, {
   claims: { openid: ['sub'], profile: ['name'], email: ['email'] },
   findAccount: (ctx, id) => ({ accountId: id, claims: () => ({ sub: id, name: 'Test User', email: 'test.user@example.org' }) }),
   features: { devInteractions: { enabled: false } },
+  interactions: { policy },
   // A refresh token with every code grant: oidc-provider keeps offline_access only beside prompt=consent,
   // which hosted providers do not ask for (and the library sends a prompt only when one is forced).
   issueRefreshToken: (ctx, client, code) => client.grantTypeAllowed('refresh_token') && code.scopes.has('openid'),
   expiresWithSession: () => false,
 });
 
-// Every login and consent interaction finishes at once for the test user.
+// Every account selection, login and consent interaction finishes at once for the test user.
 provider.use(async (ctx, next) => {
   if (!ctx.path.startsWith('/interaction/')) {
     return next();
@@ -42,7 +46,7 @@ provider.use(async (ctx, next) => {
   const grant = new provider.Grant({ accountId: USER, clientId: params.client_id });
   grant.addOIDCScope(params.scope);
   const grantId = await grant.save();
-  ctx.redirect(await provider.interactionResult(ctx.req, ctx.res, { login: { accountId: USER }, consent: { grantId } }));
+  ctx.redirect(await provider.interactionResult(ctx.req, ctx.res, { select_account: {}, login: { accountId: USER }, consent: { grantId } }));
 });
 
 provider.listen(port, '127.0.0.1', () => console.log(`oidc-provider stand-in listening on http://127.0.0.1:${port}`));
