@@ -8,7 +8,7 @@ export MONO_IOMAP=all
 # Debian packages (as root; CI runs this on a new machine).
 if [ "$(id -u)" = 0 ]; then
   apt-get update
-  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel softhsm2 opensc pcscd gcc libp11-kit-dev libgdiplus xvfb
+  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel softhsm2 opensc pcscd gcc libp11-kit-dev libgdiplus xvfb libgsf-1-dev libgsf-bin
   command -v npm >/dev/null || DEBIAN_FRONTEND=noninteractive apt-get install -y nodejs npm
 fi
 
@@ -74,6 +74,11 @@ for i in $(seq 60); do [ "$(ls "$S001" 2>/dev/null | grep -c '^TalmeRo')" = 2 ] 
 # TalmeRo.Interop.DataObjects.dll.config and LD_LIBRARY_PATH.
 mkdir -p build
 gcc -shared -fPIC -O2 -o build/libhttpapi.so stubs/HttpApi/httpapi.c
+
+# --- 002: structured storage stand-in
+# stubs/Ole32 stands in for ole32.dll's StgCreateDocfile: a COM IStorage writing compound files through
+# libgsf (dllmap in TalmeRo.Interop.DataObjects.dll.config); the tests read them back with libgsf-bin's gsf.
+gcc -shared -fPIC -O2 -Wall -o build/libole32.so stubs/Ole32/ole32.c $(pkg-config --cflags --libs libgsf-1)
 export LD_LIBRARY_PATH="$PWD/build${LD_LIBRARY_PATH:+:$LD_LIBRARY_PATH}"
 
 # --- 002: data objects

@@ -73,7 +73,8 @@ namespace TalmeRo.Interop.DataObjects.Tests
       Assert.Null(ZDataObjectWithImageFile.TryNewInstance(new ZAutoDeleteFileDropDataObject(bad, false)));
     }
 
-    // A drag source in another program: descriptor through WinForms, contents through OLE (IStream).
+    // A drag source in another program: descriptor through WinForms, contents through OLE (IStream,
+    // or IStorage when Storages is set).
     private sealed class VirtualFileSource : DataObject, ComDataObject
     {
       private readonly List<byte[]> contents = new List<byte[]>();
@@ -98,10 +99,12 @@ namespace TalmeRo.Interop.DataObjects.Tests
         SetData(wide ? "FileGroupDescriptorW" : "FileGroupDescriptor", descriptor);
       }
 
+      public Func<int, IntPtr> Storages { get; set; }
+
       void ComDataObject.GetData(ref FORMATETC format, out STGMEDIUM medium)
       {
-        Assert.Equal(TYMED.TYMED_ISTREAM, format.tymed);
-        medium = new STGMEDIUM { tymed = TYMED.TYMED_ISTREAM, unionmember = NewStream(contents[format.lindex], statWorks) };
+        Assert.Equal(Storages == null ? TYMED.TYMED_ISTREAM : TYMED.TYMED_ISTORAGE, format.tymed);
+        medium = new STGMEDIUM { tymed = format.tymed, unionmember = Storages == null ? NewStream(contents[format.lindex], statWorks) : Storages(format.lindex) };
       }
 
       void ComDataObject.GetDataHere(ref FORMATETC format, ref STGMEDIUM medium) => throw new NotImplementedException();
@@ -113,39 +116,22 @@ namespace TalmeRo.Interop.DataObjects.Tests
       void ComDataObject.DUnadvise(int connection) => throw new NotImplementedException();
       int ComDataObject.EnumDAdvise(out IEnumSTATDATA enumAdvise) => throw new NotImplementedException();
 
-      // An IStream as another program's arrives: a COM object (a vtable of delegates), which the
-      // code may release with Marshal.ReleaseComObject, unlike a managed object.
-      private static IntPtr NewStream(byte[] data, bool statWorks)
+      // An interface as another program's arrives: a COM object (a vtable of delegates, the slots
+      // not given returning E_NOTIMPL), which the code may release with Marshal.ReleaseComObject,
+      // unlike a managed object.
+      private static IntPtr NewComObject(string iid, int slotCount, params (int Slot, Delegate Method)[] methods)
       {
-        var position = 0;
-        var iids = new[] { new Guid("00000000-0000-0000-C000-000000000046"), new Guid("0000000C-0000-0000-C000-000000000046") };
+        var iids = new[] { new Guid("00000000-0000-0000-C000-000000000046"), new Guid(iid) };
         var self = Marshal.AllocHGlobal(IntPtr.Size);
-        var slots = new Delegate[14];
+        var slots = new Delegate[slotCount];
         for (var i = 0; i < slots.Length; i++) slots[i] = new SelfFn(_ => unchecked((int)0x80004001));
-        slots[0] = new QueryInterfaceFn((IntPtr _, ref Guid iid, out IntPtr ppv) =>
+        slots[0] = new QueryInterfaceFn((IntPtr _, ref Guid requested, out IntPtr ppv) =>
         {
-          ppv = Array.IndexOf(iids, iid) >= 0 ? self : IntPtr.Zero;
+          ppv = Array.IndexOf(iids, requested) >= 0 ? self : IntPtr.Zero;
           return ppv == IntPtr.Zero ? unchecked((int)0x80004002) : 0;
         });
         slots[1] = slots[2] = new SelfFn(_ => 1);
-        slots[3] = new ReadFn((_, pv, cb, pcbRead) =>
-        {
-          var count = Math.Min(cb, data.Length - position);
-          Marshal.Copy(data, position, pv, count);
-          position += count;
-          Marshal.WriteInt32(pcbRead, count);
-          return 0;
-        });
-        if (statWorks)
-        {
-          slots[12] = new StatFn((_, pstatstg, flags) =>
-          {
-            Marshal.Copy(new byte[Marshal.SizeOf(typeof(STATSTG))], 0, pstatstg, Marshal.SizeOf(typeof(STATSTG)));
-            Marshal.WriteInt64(pstatstg, (int)Marshal.OffsetOf(typeof(STATSTG), "cbSize"), data.Length);
-            return 0;
-          });
-        }
-
+        foreach (var method in methods) slots[method.Slot] = method.Method ?? slots[method.Slot];
         KeptAlive.Add(slots);
         var vtable = Marshal.AllocHGlobal(IntPtr.Size * slots.Length);
         for (var i = 0; i < slots.Length; i++) Marshal.WriteIntPtr(vtable, i * IntPtr.Size, Marshal.GetFunctionPointerForDelegate(slots[i]));
@@ -153,11 +139,45 @@ namespace TalmeRo.Interop.DataObjects.Tests
         return self;
       }
 
+      private static IntPtr NewStream(byte[] data, bool statWorks)
+      {
+        var position = 0;
+        var read = new ReadFn((_, pv, cb, pcbRead) =>
+        {
+          var count = Math.Min(cb, data.Length - position);
+          Marshal.Copy(data, position, pv, count);
+          position += count;
+          Marshal.WriteInt32(pcbRead, count);
+          return 0;
+        });
+        var stat = new StatFn((_, pstatstg, flags) =>
+        {
+          Marshal.Copy(new byte[Marshal.SizeOf(typeof(STATSTG))], 0, pstatstg, Marshal.SizeOf(typeof(STATSTG)));
+          Marshal.WriteInt64(pstatstg, (int)Marshal.OffsetOf(typeof(STATSTG), "cbSize"), data.Length);
+          return 0;
+        });
+        return NewComObject("0000000C-0000-0000-C000-000000000046", 14, (3, read), (12, statWorks ? stat : null));
+      }
+
+      // An IStorage as a mail program hands one over: CopyTo writes the stream Body and the stream
+      // Data in the sub-storage Sub into the destination.
+      public static IntPtr NewStorage(byte[] body, byte[] data)
+      {
+        return NewComObject("0000000B-0000-0000-C000-000000000046", 18, (7, new CopyToFn((_, ciidExclude, rgiidExclude, snbExclude, pstgDest) =>
+        {
+          var destination = (UnsafeNativeMethods.IStorage)Marshal.GetObjectForIUnknown(pstgDest);
+          destination.CreateStream("Body", 0x1012, 0, 0).Write(body, body.Length, IntPtr.Zero);
+          destination.CreateStorage("Sub", 0x1012, 0, 0).CreateStream("Data", 0x1012, 0, 0).Write(data, data.Length, IntPtr.Zero);
+          return 0;
+        })));
+      }
+
       private static readonly List<Delegate[]> KeptAlive = new List<Delegate[]>();
       private delegate int SelfFn(IntPtr self);
       private delegate int QueryInterfaceFn(IntPtr self, ref Guid iid, out IntPtr ppv);
       private delegate int ReadFn(IntPtr self, IntPtr pv, int cb, IntPtr pcbRead);
       private delegate int StatFn(IntPtr self, IntPtr pstatstg, int flags);
+      private delegate int CopyToFn(IntPtr self, int ciidExclude, IntPtr rgiidExclude, IntPtr snbExclude, IntPtr pstgDest);
     }
 
     [Theory]
@@ -177,6 +197,51 @@ namespace TalmeRo.Interop.DataObjects.Tests
       Assert.False(File.Exists(Path.Combine(TalmeRo.IO.Temp.TempPath, "big" + id + ".bin")));
       drop.Dispose();
       Assert.False(File.Exists(files[0]));
+    }
+
+    // The stream the compound file holds at path, as libgsf's gsf tool reads it.
+    private static byte[] GsfCat(string file, string path)
+    {
+      using (var gsf = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("gsf", $"cat \"{file}\" {path}") { UseShellExecute = false, RedirectStandardOutput = true }))
+      {
+        var bytes = new MemoryStream();
+        gsf.StandardOutput.BaseStream.CopyTo(bytes);
+        gsf.WaitForExit();
+        Assert.Equal(0, gsf.ExitCode);
+        return bytes.ToArray();
+      }
+    }
+
+    [Fact]
+    public void VirtualFilesDeliveredAsIStorageAreWrittenToCompoundFiles()
+    {
+      var id = Guid.NewGuid().ToString("N");
+      Func<int, byte[]> body = i => Encoding.ASCII.GetBytes(new string((char)('a' + i), 5000));
+      Func<int, byte[]> data = i => Encoding.ASCII.GetBytes("attachment " + i);
+      var source = new VirtualFileSource(true, false, (id + ".msg", 0), (id + ".msg", 0)) { Storages = i => VirtualFileSource.NewStorage(body(i), data(i)) };
+      var drop = ZDataObjectWithIStorageFileContents.TryNewInstance(ZDataObject.FromData(source, false));
+      var files = (string[])drop.GetData(DataFormats.FileDrop);
+      Assert.Equal(new[] { id + ".msg", id + "[2].msg" }, Array.ConvertAll(files, Path.GetFileName));
+      for (var i = 0; i < files.Length; i++)
+      {
+        Assert.Equal(0xE11AB1A1E011CFD0, BitConverter.ToUInt64(File.ReadAllBytes(files[i]), 0)); // D0 CF 11 E0 A1 B1 1A E1
+        Assert.Equal(body(i), GsfCat(files[i], "Body"));
+        Assert.Equal(data(i), GsfCat(files[i], "Sub/Data"));
+      }
+
+      drop.Dispose();
+      Assert.All(files, f => Assert.False(File.Exists(f)));
+    }
+
+    [Fact]
+    public void StorageThatCannotBeCreatedIsLeftOutAndTheOtherEntryKept()
+    {
+      var id = Guid.NewGuid().ToString("N");
+      // The first name leads into a folder that the temp path does not have.
+      var source = new VirtualFileSource(true, false, ("nosuch" + id + "/mail.msg", 0), (id + ".msg", 0)) { Storages = i => VirtualFileSource.NewStorage(new byte[1], new byte[1]) };
+      var drop = ZDataObjectWithIStorageFileContents.TryNewInstance(ZDataObject.FromData(source, false));
+      Assert.Equal(new[] { Path.Combine(TalmeRo.IO.Temp.TempPath, id + ".msg") }, (string[])drop.GetData(DataFormats.FileDrop));
+      drop.Dispose();
     }
 
     [Fact]
