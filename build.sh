@@ -8,7 +8,7 @@ export MONO_IOMAP=all
 # Debian packages (as root; CI runs this on a new machine).
 if [ "$(id -u)" = 0 ]; then
   apt-get update
-  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel softhsm2 opensc pcscd gcc libp11-kit-dev libgdiplus xvfb libgsf-1-dev libgsf-bin
+  DEBIAN_FRONTEND=noninteractive apt-get install -y mono-devel softhsm2 opensc pcscd gcc libp11-kit-dev libgdiplus xvfb libgsf-1-dev libgsf-bin pkg-config
   command -v npm >/dev/null || DEBIAN_FRONTEND=noninteractive apt-get install -y nodejs npm
 fi
 
