@@ -9,8 +9,8 @@
  * IStream whose Write appends), CreateStorage, SetClass and Commit; the other methods return
  * E_NOTIMPL. A libgsf outfile takes its children one after another, each written and closed
  * before the next, while a source may create elements and write to them in any order, so the
- * elements and their bytes are kept in memory and the whole file is written by the root's Commit
- * (and by its last Release, if anything changed since).
+ * elements and their bytes are kept in memory and the whole file is written by the root's Commit;
+ * Release frees.
  * Direct mode only: the root takes STGM_WRITE or STGM_READWRITE with STGM_SHARE_EXCLUSIVE and
  * optionally STGM_CREATE; an element whose name is taken is not replaced (STG_E_FILEALREADYEXISTS).
  */
@@ -61,19 +61,11 @@ struct node
   GUID clsid;
   GByteArray *data; /* a stream's bytes */
   node *children, *next;
-  int dirty;        /* root only: changed since the file was last written */
 };
 
 static HRESULT not_implemented(void)
 {
   return E_NOTIMPL;
-}
-
-static node *root_of(node *n)
-{
-  while (n->parent)
-    n = n->parent;
-  return n;
 }
 
 static HRESULT check_mode(DWORD mode)
@@ -129,8 +121,6 @@ static HRESULT save(node *root)
   if (!gsf_output_is_closed(sink))
     ok = gsf_output_close(sink) && ok;
   g_object_unref(sink);
-  if (ok)
-    root->dirty = 0;
   return ok ? S_OK : STG_E_WRITEFAULT;
 }
 
@@ -175,11 +165,7 @@ static uint32_t release(node *self)
     if (self->parent)
       release(self->parent);
     else
-    {
-      if (self->dirty)
-        save(self);
       free_tree(self);
-    }
   }
   return refs;
 }
@@ -226,7 +212,6 @@ static HRESULT create_element(node *self, const WCHAR *name, DWORD mode, int is_
   n->next = self->children;
   self->children = n;
   self->refs++;
-  root_of(self)->dirty = 1;
   *out = n;
   return S_OK;
 }
@@ -252,7 +237,6 @@ static HRESULT set_class(node *self, const GUID *clsid)
   if (!clsid)
     return STG_E_INVALIDPOINTER;
   self->clsid = *clsid;
-  root_of(self)->dirty = 1;
   return S_OK;
 }
 
@@ -261,7 +245,6 @@ static HRESULT stream_write(node *self, const void *data, uint32_t count, uint32
   if (!data && count)
     return STG_E_INVALIDPOINTER;
   g_byte_array_append(self->data, data, count);
-  root_of(self)->dirty = 1;
   if (written)
     *written = count;
   return S_OK;
