@@ -304,11 +304,16 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
                     // A fresh default RSACryptoServiceProvider supplies the provider type and
                     // name, and only the container name comes from the certificate's key. The key
                     // is then reopened through that default provider, which can sign with SHA-256.
-                    CspKeyContainerInfo privateKeyContainerInfo = new RSACryptoServiceProvider().CspKeyContainerInfo;
+                    CspKeyContainerInfo privateKeyContainerInfo;
+                    using (RSACryptoServiceProvider defaultProvider = new RSACryptoServiceProvider())
+                    {
+                        privateKeyContainerInfo = defaultProvider.CspKeyContainerInfo;
+                    }
 
                     using (RSACryptoServiceProvider privateKeyManipulator = new RSACryptoServiceProvider(new CspParameters(privateKeyContainerInfo.ProviderType, privateKeyContainerInfo.ProviderName, privateKey.CspKeyContainerInfo.KeyContainerName)))
+                    using (SHA256CryptoServiceProvider sha256 = new SHA256CryptoServiceProvider())
                     {
-                        return privateKeyManipulator.SignData(data, new SHA256CryptoServiceProvider());
+                        return privateKeyManipulator.SignData(data, sha256);
                     }
                 }
             }

@@ -18,9 +18,11 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
     {
         /// <summary>
         /// The token must support this mechanism or signing is refused before any signature is
-        /// attempted.
+        /// attempted. It pads without hashing: the SHA-256 digest of the message is signed inside
+        /// its DigestInfo, which gives SHA-256 with RSA over the message.
         /// </summary>
-        private const CKM SignatureMechanism = CKM.CKM_SHA1_RSA_PKCS;
+        private const CKM SignatureMechanism = CKM.CKM_RSA_PKCS;
+        private static readonly byte[] Sha256DigestInfoPrefix = { 0x30, 0x31, 0x30, 0x0d, 0x06, 0x09, 0x60, 0x86, 0x48, 0x01, 0x65, 0x03, 0x04, 0x02, 0x01, 0x05, 0x00, 0x04, 0x20 };
         private readonly ICryptoServiceProvider cryptoServiceProvider;
         private readonly Pkcs11InteropFactories pkcs11Factories;
 
@@ -112,7 +114,7 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
                             var messageHash = ComputeSha256(message);
 
                             // Generate signature using private key on the token 
-                            var signature = Convert.ToBase64String(session.Sign(mechanism, privateKey, messageHash));
+                            var signature = Convert.ToBase64String(session.Sign(mechanism, privateKey, Sha256DigestInfoPrefix.Concat(messageHash).ToArray()));
 
                             // Get public certificate from certificate object 
                             var public_certificate =

@@ -1,5 +1,6 @@
 using Net.Pkcs11Interop.X509Store;
 using System;
+using System.Linq;
 using System.Numerics;
 using System.Security.Cryptography.X509Certificates;
 using System.Xml;
@@ -14,7 +15,7 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
         /// </summary>
         public void SignXml(XmlDocument xmlDoc, Pkcs11X509Certificate certificate, XadesSignatureInfo idWrapper)
         {
-            System.Security.Cryptography.Xml.SignedXml signedXml = new System.Security.Cryptography.Xml.SignedXml(xmlDoc);
+            System.Security.Cryptography.Xml.SignedXml signedXml = new XadesSignedXml(xmlDoc);
 
             signedXml.SigningKey = certificate.GetRSAPrivateKey();
 
@@ -47,6 +48,14 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
 
             reference.DigestMethod = XadesUtils.Sha256AlgorithmUri;
             signedXml.AddReference(reference);
+
+            // The XAdES signed properties (signing time, certificate digest) are signed as well,
+            // through a reference to their Id inside the ds:Object added below.
+            System.Security.Cryptography.Xml.Reference signedPropertiesReference = new System.Security.Cryptography.Xml.Reference("#" + idWrapper.SignedPropertiesId);
+            signedPropertiesReference.Type = "http://uri.etsi.org/01903#SignedProperties";
+            signedPropertiesReference.AddTransform(new System.Security.Cryptography.Xml.XmlDsigExcC14NTransform());
+            signedPropertiesReference.DigestMethod = XadesUtils.Sha256AlgorithmUri;
+            signedXml.AddReference(signedPropertiesReference);
 
             // Add an RSAKeyValue KeyInfo (optional; helps recipient find key to validate).
             System.Security.Cryptography.Xml.KeyInfo keyInfo = new System.Security.Cryptography.Xml.KeyInfo();
@@ -118,6 +127,24 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
             // Only the children are returned, so the wrapper Object element built here is not part
             // of the returned data.
             return objectNode.ChildNodes;
+        }
+
+        /// <summary>
+        /// While signing, the ds:Object is not yet part of the document, so an Id that the
+        /// document lacks is looked up inside the signature's objects (the signed properties).
+        /// </summary>
+        private class XadesSignedXml : System.Security.Cryptography.Xml.SignedXml
+        {
+            public XadesSignedXml(XmlDocument document) : base(document)
+            {
+            }
+
+            public override XmlElement GetIdElement(XmlDocument document, string idValue)
+            {
+                return base.GetIdElement(document, idValue) ?? Signature.ObjectList.Cast<System.Security.Cryptography.Xml.DataObject>()
+                    .Select(dataObject => (XmlElement)dataObject.GetXml().SelectSingleNode("descendant::*[@Id='" + idValue + "']"))
+                    .FirstOrDefault(element => element != null);
+            }
         }
     }
 }

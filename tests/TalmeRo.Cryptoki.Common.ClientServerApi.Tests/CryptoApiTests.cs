@@ -129,6 +129,8 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi.Tests
             names.AddNamespace("ds", SignedXml.XmlDsigNamespaceUrl);
 
             Assert.True(signedXml.CheckSignature());
+            string signedPropertiesId = ((XmlElement)xml.SelectSingleNode("//x:SignedProperties", names)).GetAttribute("Id");
+            Assert.Contains(signedXml.SignedInfo.References.Cast<Reference>(), r => r.Uri == "#" + signedPropertiesId && r.Type == "http://uri.etsi.org/01903#SignedProperties");
             Assert.Equal(signingTime, xml.SelectSingleNode("//x:SigningTime", names).InnerText);
             Assert.Equal(Convert.ToBase64String(XadesUtils.ComputeSha256Hash(SignerCertificate().RawData)), xml.SelectSingleNode("//x:CertDigest/ds:DigestValue", names).InnerText);
         }
@@ -148,8 +150,7 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi.Tests
             Assert.Equal("BOE|4711|INMAA1\nITEM|1|PEN", parts.Groups[1].Value);
             var certificate = new X509Certificate2(Convert.FromBase64String(parts.Groups[3].Value));
             Assert.Equal(Serial, certificate.SerialNumber);
-            byte[] hash = XadesUtils.ComputeSha256Hash(Encoding.UTF8.GetBytes(parts.Groups[1].Value));
-            Assert.True(certificate.GetRSAPublicKey().VerifyData(hash, Convert.FromBase64String(parts.Groups[2].Value), HashAlgorithmName.SHA1, RSASignaturePadding.Pkcs1));
+            Assert.True(certificate.GetRSAPublicKey().VerifyData(Encoding.UTF8.GetBytes(parts.Groups[1].Value), Convert.FromBase64String(parts.Groups[2].Value), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1));
         }
 
         [Theory]
