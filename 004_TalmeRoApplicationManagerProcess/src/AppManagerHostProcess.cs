@@ -114,7 +114,7 @@ namespace TalmeRo.ApplicationManager.ProcessHost
             }
             this.ValidateUpgrader(details, version);
             var startInfo = new ProcessStartInfo(details.FilePath, details.Arguments);
-            Process.Start(startInfo);
+            Process.Start(startInfo)?.Dispose();
             return Task.FromResult(new AppManagerResult(AppManagerResultStatus.Success));
         }
 

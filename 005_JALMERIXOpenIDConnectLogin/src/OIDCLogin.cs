@@ -75,7 +75,7 @@ namespace JALMERIX.OpenIDConnect.Login
                 MemoryStream requestAsStream = new MemoryStream();
                 XmlSerializer serializer = new XmlSerializer(typeof(OIDCLoginRequestMessage));
                 serializer.Serialize(requestAsStream, loginRequestMessage);
-                return "Login Request received. Request Message: " + Encoding.UTF8.GetString(requestAsStream.GetBuffer());
+                return "Login Request received. Request Message: " + Encoding.UTF8.GetString(requestAsStream.ToArray());
             });
 
             OidcClientOptions oidcClientOptions = oidcClientOptionsFactory(loginRequestMessage.ServerType, loginRequestMessage);
