@@ -1,6 +1,7 @@
 using System.Collections.Concurrent;
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
@@ -73,7 +74,7 @@ namespace TalmeRo.Interop.DataObjects
     internal static string SanitizeInvalidFileNameChars(string invalidFileName)
     {
       var invalidChars = string.Join("", Path.GetInvalidFileNameChars());
-      var invalidCharsRegex = new Regex("[" + invalidChars + "]");
+      var invalidCharsRegex = new Regex("[" + Regex.Escape(invalidChars) + "]");
 
       return invalidCharsRegex.Replace(invalidFileName, "-");
     }
@@ -117,6 +118,11 @@ namespace TalmeRo.Interop.DataObjects
 
       var attachments = message.Attachments.FirstOrDefault(a =>
           (a as Entity)?.Id == attachmentId || (a as Entity)?.Id == translatedAttachmentId);
+      // Nor is there a file path when none of its attachments is the dragged one.
+      if (attachments == null)
+      {
+        return null;
+      }
 
       var response = await new AttachmentRequestBuilder(
               client.Me.Messages[messageId].Attachments[attachments?.Id].AppendSegmentToRequestUrl("$value"), client)
@@ -316,7 +322,7 @@ namespace TalmeRo.Interop.DataObjects
                 EntityTypes = new List<GraphSearchEntityType> { GraphSearchEntityType.DriveItem },
                 Query = new SearchQuery
                 {
-                    QueryString = "created<" + DateTime.Today.AddDays(-7).ToShortDateString() + " AND path:\"" + webUrl + "\""
+                    QueryString = "created<" + DateTime.Today.AddDays(-7).ToString("yyyy-MM-dd", CultureInfo.InvariantCulture) + " AND path:\"" + webUrl + "\""
                 }
             }
         };
@@ -418,7 +424,7 @@ namespace TalmeRo.Interop.DataObjects
           .PutAsync<DriveItem>(copiedStream, token, HttpCompletionOption.ResponseContentRead);
 
       // Returns a view-only link that works for users in the organisation, not the raw item URL.
-      return (await client.Me.Drive.Items[cloudFile.Id].CreateLink("view", "users")
+      return (await client.Me.Drive.Items[cloudFile.Id].CreateLink("view", "organization")
               .Request()
               .PostAsync(token)).Link.WebUrl;
     }
@@ -435,19 +441,22 @@ namespace TalmeRo.Interop.DataObjects
       public static readonly DefaultGraphClientProvider Instance = new DefaultGraphClientProvider();
 
       /// <summary>
-      /// A plain Dictionary, so concurrent Get calls are not synchronised.
+      /// A plain Dictionary, so concurrent Get calls take a lock on it.
       /// </summary>
       private readonly Dictionary<string, GraphServiceClient> clients = new Dictionary<string, GraphServiceClient>();
 
       public GraphServiceClient Get(string accessToken)
       {
-        if (!clients.TryGetValue(accessToken, out GraphServiceClient result))
+        lock (clients)
         {
-          result = Create(accessToken);
-          clients.Add(accessToken, result);
-        }
+          if (!clients.TryGetValue(accessToken, out GraphServiceClient result))
+          {
+            result = Create(accessToken);
+            clients.Add(accessToken, result);
+          }
 
-        return result;
+          return result;
+        }
       }
     }
   }

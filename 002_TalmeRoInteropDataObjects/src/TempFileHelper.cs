@@ -77,11 +77,14 @@ namespace TalmeRo.Interop.DataObjects
     {
       string uniqueTempFilePath = GetTempFile(filename);
       int count = 0;
-      string fileName = Path.GetDirectoryName(uniqueTempFilePath) + @"\" + Path.GetFileNameWithoutExtension(uniqueTempFilePath);
+      int pathLength = uniqueTempFilePath.Length;
+      string directory = Path.GetDirectoryName(uniqueTempFilePath) + @"\";
+      string fileName = Path.GetFileNameWithoutExtension(uniqueTempFilePath);
       string extension = Path.GetExtension(uniqueTempFilePath);
       while (File.Exists(uniqueTempFilePath))
       {
-        uniqueTempFilePath = fileName + "[" + count + "]" + extension;
+        // The suffix shortens the name as far as the path would pass MaxPathLength.
+        uniqueTempFilePath = directory + GetNameWithNumericSuffix(fileName, extension, count, pathLength);
         count++;
       }
       return uniqueTempFilePath;

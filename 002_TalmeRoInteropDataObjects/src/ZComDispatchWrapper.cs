@@ -15,9 +15,10 @@ namespace TalmeRo.Interop.DataObjects
         }
         public static ZComDispatchWrapper CreateInstanceFromProgID(string progID, bool throwIfFailed)
         {
-            // GetTypeFromProgID returns null for an unregistered ProgID, and CreateInstance then
-            // throws whatever the value of throwIfFailed.
-            var inner = Activator.CreateInstance(Type.GetTypeFromProgID(progID));
+            // An unregistered ProgID throws when throwIfFailed is set; otherwise there is no type,
+            // no instance, and null is returned below.
+            var type = Type.GetTypeFromProgID(progID, throwIfFailed);
+            var inner = type == null ? null : Activator.CreateInstance(type);
             ZComDispatchWrapper ret = null;
 
             // An object that is not an IDispatchGuidHolder gives null unless throwIfFailed is set.

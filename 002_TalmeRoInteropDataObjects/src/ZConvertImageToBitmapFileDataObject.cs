@@ -89,10 +89,9 @@ namespace TalmeRo.Interop.DataObjects
         {
             Argument.NotNull(data, nameof(data));
 
-            // The extension comparison is case-sensitive, so ".BMP" does not count as a bitmap
-            // file here.
+            // The extension comparison ignores case, so ".BMP" counts as a bitmap file too.
             return data.SingleFileDrop != null
-                && new FileInfo(data.SingleFileDrop).Extension == BmpExtension;
+                && string.Equals(new FileInfo(data.SingleFileDrop).Extension, BmpExtension, StringComparison.OrdinalIgnoreCase);
         }
         #endregion
     }

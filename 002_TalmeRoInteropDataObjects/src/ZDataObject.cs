@@ -403,8 +403,13 @@ namespace TalmeRo.Interop.DataObjects
           }
           finally
           {
-            // Released in finally so the COM reference is freed even when writing fails.
+            // Released in finally so the COM references are freed even when writing fails: the
+            // wrapper's, then the medium's own unless the source releases it (pUnkForRelease).
             System.Runtime.InteropServices.Marshal.ReleaseComObject(iStorage);
+            if (medium.pUnkForRelease == null)
+            {
+              System.Runtime.InteropServices.Marshal.Release(medium.unionmember);
+            }
           }
         }
       }
@@ -562,8 +567,13 @@ namespace TalmeRo.Interop.DataObjects
           }
           finally
           {
-            // Released in finally so the COM reference is freed even when writing fails.
+            // Released in finally so the COM references are freed even when writing fails: the
+            // wrapper's, then the medium's own unless the source releases it (pUnkForRelease).
             System.Runtime.InteropServices.Marshal.ReleaseComObject(iStream);
+            if (medium.pUnkForRelease == null)
+            {
+              System.Runtime.InteropServices.Marshal.Release(medium.unionmember);
+            }
           }
         }
       }
@@ -605,6 +615,12 @@ namespace TalmeRo.Interop.DataObjects
                   // back through ptr, and only that many bytes are written.
                   oleStream.Read(buffer, remaining < buffer.Length ? (int)remaining : buffer.Length, ptr);
                   pcbReadermWrittenmUnused = (uint)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(uint));
+                  // A stream that ends before the size it stated reads nothing more.
+                  if (pcbReadermWrittenmUnused == 0)
+                  {
+                    break;
+                  }
+
                   fileStream.Write(buffer, 0, (int)pcbReadermWrittenmUnused);
                   remaining -= pcbReadermWrittenmUnused;
                 }

@@ -464,7 +464,7 @@ namespace Microsoft.Graph
                 {
                     var created = Regex.Match(term, @"^\s*created<(?<date>.+?)\s*$");
                     var under = Regex.Match(term, @"^\s*path:""?(?<url>[^""]*)""?\s*$");
-                    if (created.Success && DateTime.TryParse(created.Groups["date"].Value, CultureInfo.CurrentCulture, DateTimeStyles.None, out var before))
+                    if (created.Success && DateTime.TryParse(created.Groups["date"].Value, CultureInfo.InvariantCulture, DateTimeStyles.None, out var before))
                     {
                         files = files.Where(f => FileTime(f) < before);
                     }

@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Drawing;
 using System.IO;
 using System.Runtime.InteropServices;
 using System.Runtime.InteropServices.ComTypes;
 using System.Text;
+using System.Threading.Tasks;
 using System.Windows.Forms;
 using TalmeRo.Interop.DataObjects;
 using Xunit;
@@ -101,10 +103,13 @@ namespace TalmeRo.Interop.DataObjects.Tests
 
       public Func<int, IntPtr> Storages { get; set; }
 
+      // Bytes that Stat counts beyond a stream's end.
+      public int StatedExtra { get; set; }
+
       void ComDataObject.GetData(ref FORMATETC format, out STGMEDIUM medium)
       {
         Assert.Equal(Storages == null ? TYMED.TYMED_ISTREAM : TYMED.TYMED_ISTORAGE, format.tymed);
-        medium = new STGMEDIUM { tymed = format.tymed, unionmember = Storages == null ? NewStream(contents[format.lindex], statWorks) : Storages(format.lindex) };
+        medium = new STGMEDIUM { tymed = format.tymed, unionmember = Storages == null ? NewStream(contents[format.lindex], statWorks, contents[format.lindex].Length + StatedExtra) : Storages(format.lindex) };
       }
 
       void ComDataObject.GetDataHere(ref FORMATETC format, ref STGMEDIUM medium) => throw new NotImplementedException();
@@ -139,7 +144,7 @@ namespace TalmeRo.Interop.DataObjects.Tests
         return self;
       }
 
-      private static IntPtr NewStream(byte[] data, bool statWorks)
+      private static IntPtr NewStream(byte[] data, bool statWorks, long statedSize)
       {
         var position = 0;
         var read = new ReadFn((_, pv, cb, pcbRead) =>
@@ -153,7 +158,7 @@ namespace TalmeRo.Interop.DataObjects.Tests
         var stat = new StatFn((_, pstatstg, flags) =>
         {
           Marshal.Copy(new byte[Marshal.SizeOf(typeof(STATSTG))], 0, pstatstg, Marshal.SizeOf(typeof(STATSTG)));
-          Marshal.WriteInt64(pstatstg, (int)Marshal.OffsetOf(typeof(STATSTG), "cbSize"), data.Length);
+          Marshal.WriteInt64(pstatstg, (int)Marshal.OffsetOf(typeof(STATSTG), "cbSize"), statedSize);
           return 0;
         });
         return NewComObject("0000000C-0000-0000-C000-000000000046", 14, (3, read), (12, statWorks ? stat : null));
@@ -197,6 +202,18 @@ namespace TalmeRo.Interop.DataObjects.Tests
       Assert.False(File.Exists(Path.Combine(TalmeRo.IO.Temp.TempPath, "big" + id + ".bin")));
       drop.Dispose();
       Assert.False(File.Exists(files[0]));
+    }
+
+    [Fact]
+    public void StreamEndingBeforeItsStatedSizeIsWrittenAsFarAsItGoes()
+    {
+      var id = Guid.NewGuid().ToString("N");
+      var source = new VirtualFileSource(true, true, (id + ".txt", 10)) { StatedExtra = 5 };
+      var drop = Task.Run(() => ZDataObjectWithIStreamFileContents.TryNewInstance(ZDataObject.FromData(source, false), 1, "Too large:"));
+      Assert.True(drop.Wait(10000), "the drop hangs");
+      var files = (string[])drop.Result.GetData(DataFormats.FileDrop);
+      Assert.Equal(10, new FileInfo(files.Single()).Length);
+      drop.Result.Dispose();
     }
 
     // The stream the compound file holds at path, as libgsf's gsf tool reads it.

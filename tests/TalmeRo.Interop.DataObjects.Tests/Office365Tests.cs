@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -148,7 +149,7 @@ namespace TalmeRo.Interop.DataObjects.Tests
       Assert.Matches(@"^Offer\.\w{8}\.\w{3}\.eml$", names[0]);
       Assert.Matches(@"^notes\.\w{8}\.\w{3}\.txt$", names[1]);
       Assert.Equal("a;b", File.ReadAllText(Path.Combine(folder, names[2])));
-      Assert.All(File.ReadAllLines(Path.Combine(tenant, "links.txt")), line => Assert.StartsWith("view\tusers\t", line));
+      Assert.All(File.ReadAllLines(Path.Combine(tenant, "links.txt")), line => Assert.StartsWith("view\torganization\t", line));
 
       string Old(string name)
       {
@@ -159,6 +160,9 @@ namespace TalmeRo.Interop.DataObjects.Tests
       }
 
       var old = Old("old.txt");
+      // The search for week-old files does not depend on how the culture writes dates.
+      var culture = CultureInfo.CurrentCulture;
+      CultureInfo.CurrentCulture = new CultureInfo("de-DE");
       var text = (await helper.Upload("a b#1.txt", new MemoryStream(Encoding.UTF8.GetBytes("x")), CancellationToken.None)).Single();
       Assert.Matches(@"/a%20b%231\.\w{8}\.\w{3}\.txt$", text);
       for (var i = 0; i < 50 && File.Exists(old); i++) await Task.Delay(100);
@@ -168,6 +172,7 @@ namespace TalmeRo.Interop.DataObjects.Tests
       await helper.Upload("c.txt", new MemoryStream(new byte[1]), CancellationToken.None);
       await Task.Delay(1000);
       Assert.True(File.Exists(old2));
+      CultureInfo.CurrentCulture = culture;
     }
 
     [Theory]

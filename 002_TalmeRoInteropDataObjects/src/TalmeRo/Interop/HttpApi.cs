@@ -84,6 +84,8 @@ namespace TalmeRo.Interop
             var result = HttpInitialize(new HTTPAPI_VERSION(1, 0), InitializeFlags.HTTP_INITIALIZE_CONFIG, IntPtr.Zero);
             if (result != (uint)ErrorCode.NO_ERROR)
             {
+                // Nothing was initialised, so the finalizer must not terminate.
+                GC.SuppressFinalize(this);
                 // The API returns the Win32 error code directly, so it is used as is instead of
                 // being read through GetLastError.
                 throw new Win32Exception((int)result);
@@ -143,7 +145,7 @@ namespace TalmeRo.Interop
             httpServiceConfigUrlAclSet.ParamDesc = new HTTP_SERVICE_CONFIG_URLACL_PARAM(securityDescriptor);
             // The size is that of two string pointers: 16 bytes in a 64-bit process, 8 in a 32-bit
             // one. The strings themselves live in separate unmanaged allocations made by
-            // StructureToPtr.
+            // StructureToPtr and freed by DestroyStructure.
             var setSize = Marshal.SizeOf(httpServiceConfigUrlAclSet);
             IntPtr pSetBuffer = IntPtr.Zero;
             try
@@ -166,6 +168,8 @@ namespace TalmeRo.Interop
             {
                 if (pSetBuffer != IntPtr.Zero)
                 {
+                    // Frees the strings that StructureToPtr allocated, then the buffer.
+                    Marshal.DestroyStructure(pSetBuffer, typeof(HTTP_SERVICE_CONFIG_URLACL_SET));
                     Marshal.FreeHGlobal(pSetBuffer);
                 }
             }
@@ -205,6 +209,8 @@ namespace TalmeRo.Interop
             {
                 if (pSetBuffer != IntPtr.Zero)
                 {
+                    // Frees the strings that StructureToPtr allocated, then the buffer.
+                    Marshal.DestroyStructure(pSetBuffer, typeof(HTTP_SERVICE_CONFIG_URLACL_SET));
                     Marshal.FreeHGlobal(pSetBuffer);
                 }
             }
@@ -241,7 +247,9 @@ namespace TalmeRo.Interop
                 {
                     // The flag must match the one passed to HttpInitialize in the constructor.
                     var result = HttpTerminate(InitializeFlags.HTTP_INITIALIZE_CONFIG, IntPtr.Zero);
-                    if (result != (uint)ErrorCode.NO_ERROR)
+                    // A failure is thrown only from Dispose; thrown on the finalizer thread it
+                    // would end the process.
+                    if (disposing && result != (uint)ErrorCode.NO_ERROR)
                     {
                         throw new Win32Exception((int)result);
                     }
@@ -349,6 +357,8 @@ namespace TalmeRo.Interop
             {
                 if (pInputConfig != IntPtr.Zero)
                 {
+                    // Frees the prefix string marshalled into KeyDesc, then the buffer.
+                    Marshal.DestroyStructure(pInputConfig, typeof(HTTP_SERVICE_CONFIG_URLACL_QUERY));
                     Marshal.FreeHGlobal(pInputConfig);
                 }
 
