@@ -6,6 +6,10 @@ using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 
+// Mono makes its DPAPI user key on first use without a lock, so two tests protecting data at once
+// can each make their own key and one of them cannot read its data back: these tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace JALMERIX.OpenIDConnect.Login.Tests
 {
     public class LoginRulesTests
