@@ -116,16 +116,16 @@ namespace TalmeRo.Interop.DataObjects
         return null;
       }
 
-      var attachments = message.Attachments.FirstOrDefault(a =>
-          (a as Entity)?.Id == attachmentId || (a as Entity)?.Id == translatedAttachmentId);
+      var matchingAttachment = message.Attachments.FirstOrDefault(a =>
+          a?.Id == attachmentId || a?.Id == translatedAttachmentId);
       // Nor is there a file path when none of its attachments is the dragged one.
-      if (attachments == null)
+      if (matchingAttachment == null)
       {
         return null;
       }
 
       var response = await new AttachmentRequestBuilder(
-              client.Me.Messages[messageId].Attachments[attachments?.Id].AppendSegmentToRequestUrl("$value"), client)
+              client.Me.Messages[messageId].Attachments[matchingAttachment.Id].AppendSegmentToRequestUrl("$value"), client)
           .Request()
           .GetResponseAsync();
 
@@ -235,8 +235,8 @@ namespace TalmeRo.Interop.DataObjects
 
       var messageIdAttachmentIdPairs = userMessagesCollectionPage.Where(m => m != null && m.Attachments != null).Select(m => new
       {
-        MessageId = (m as Entity)?.Id,
-        AttachmentId = (m.Attachments.FirstOrDefault(a => a != null && ((a as Entity)?.Id == originalAttachmentId || (a as Entity)?.Id == translatedAttachmentId)) as Entity)?.Id
+        MessageId = m.Id,
+        AttachmentId = m.Attachments.FirstOrDefault(a => a != null && (a.Id == originalAttachmentId || a.Id == translatedAttachmentId))?.Id
       }).FirstOrDefault(x => x.AttachmentId != null);
 
       // The data object is rewritten with the matched id and Version 1. If no message matched,

@@ -17,7 +17,7 @@ namespace TalmeRo.Interop.DataObjects
         /// <returns><c>true</c> if the data of CHROME MIME data format is available; otherwise <c>false</c>.</returns>
         public static bool GetDataPresent(IDataObject dataObject)
         {
-            return dataObject.GetDataPresent("Chromium Web Custom MIME Data Format");
+            return dataObject.GetDataPresent(ZDataObjectMicrosoftOffice365.ZDataObjectWebFormat.ChromiumDataFormat);
         }
 
         /// <summary>
@@ -33,7 +33,7 @@ namespace TalmeRo.Interop.DataObjects
 
             // The cast throws if the format comes back as anything other than a MemoryStream. A
             // null result fails when the BinaryReader is created.
-            var ms = (MemoryStream)dataObject.GetData("Chromium Web Custom MIME Data Format");
+            var ms = (MemoryStream)dataObject.GetData(ZDataObjectMicrosoftOffice365.ZDataObjectWebFormat.ChromiumDataFormat);
             using (var reader = new BinaryReader(ms))
             {
                 // The header is three little-endian 32-bit integers, read in this order. The
@@ -58,7 +58,7 @@ namespace TalmeRo.Interop.DataObjects
         }
         #endregion
 
-        #region Private Statric Methods
+        #region Private Static Methods
         private static string Read(MemoryStream ms, Encoding encoding, int length, out int byteCount)
         {
             // Rejects negative lengths and lengths larger than the bytes left in the stream,

@@ -250,11 +250,10 @@ namespace TalmeRo.Interop.DataObjects
     {
       Argument.NotNull(data, "data");
       ZDataObject image = null;
-      var caption = "";
-      var dropFile = TryNewImage(data, out caption);
-      if (dropFile != null)
+      var imageFromFile = TryNewImage(data, out var caption);
+      if (imageFromFile != null)
       {
-        image = FromDataWithCaption(dropFile, caption, false);
+        image = FromDataWithCaption(imageFromFile, caption, false);
       }
 
       return image;
@@ -271,7 +270,7 @@ namespace TalmeRo.Interop.DataObjects
       {
         var fi = new System.IO.FileInfo(data.SingleFileDrop);
         // Extensions are matched case-insensitively, so ".JPG" is accepted.
-        if (Array.Exists(ValidImageExtensions, field => string.Equals(field, fi.Extension, StringComparison.OrdinalIgnoreCase)) && fi.Name.Length - fi.Extension.Length >= 0)
+        if (Array.Exists(ValidImageExtensions, extension => string.Equals(extension, fi.Extension, StringComparison.OrdinalIgnoreCase)) && fi.Name.Length - fi.Extension.Length >= 0)
         {
           try
           {
@@ -313,9 +312,7 @@ namespace TalmeRo.Interop.DataObjects
     {
       Argument.NotNull(data, "data");
       ZDataObject dataObject = null;
-      string[] descriptorFileNames;
-      var encode = System.Text.Encoding.ASCII;
-      descriptorFileNames = ReadFileGroupDescriptorFileNames(data, out encode);
+      var descriptorFileNames = ReadFileGroupDescriptorFileNames(data, out var encode);
       var dataFiles = new ArrayList();
       for (var i = 0; i < descriptorFileNames.Length; i++)
       {
@@ -341,14 +338,14 @@ namespace TalmeRo.Interop.DataObjects
         {
           var path = TalmeRo.IO.Temp.TempPath;
           var outputFile = TempFileHelper.SafePath(path, nextDescriptorFile);
-          var m = 2;
+          var suffixNumber = 2;
           // Numeric suffixes start at 2 and are checked only against files already written for
           // this drop, not against files already on disk.
           while (dataFiles.Contains(outputFile))
           {
-            var fileNameWithNumericSuffix = TempFileHelper.GetNameWithNumericSuffix(nonExtensionPart, ext, m, outputFile.Length);
+            var fileNameWithNumericSuffix = TempFileHelper.GetNameWithNumericSuffix(nonExtensionPart, ext, suffixNumber, outputFile.Length);
             outputFile = System.IO.Path.Combine(path, fileNameWithNumericSuffix);
-            m++;
+            suffixNumber++;
           }
 
           // A file is listed only when its storage was actually written.
@@ -421,11 +418,9 @@ namespace TalmeRo.Interop.DataObjects
     {
       Argument.NotNull(oleStorage, "oleStorage");
       var result = false;
-      // 4114 is 0x1012, which is STGM_CREATE | STGM_SHARE_EXCLUSIVE | STGM_READWRITE (0x1000 +
-      // 0x10 + 0x2). A failing HRESULT becomes a COMException, which TryNewInstance swallows for
-      // that file.
-      var hr = UnsafeNativeMethods.StgCreateDocfileContractChecked(fileName, 4114, 0, out var ppstgOpen);
-      if (hr == 0)
+      // A failing HRESULT becomes a COMException, which TryNewInstance swallows for that file.
+      var hr = UnsafeNativeMethods.StgCreateDocfileContractChecked(fileName, STGM_CREATE | STGM_SHARE_EXCLUSIVE | STGM_READWRITE, 0, out var ppstgOpen);
+      if (hr == S_OK)
       {
         try
         {
@@ -597,12 +592,12 @@ namespace TalmeRo.Interop.DataObjects
       {
         using (var fileStream = System.IO.File.Open(filePath, System.IO.FileMode.Create, System.IO.FileAccess.Write))
         {
-          uint pcbReadermWrittenmUnused = 0;
+          uint bytesRead = 0;
           var ptr = System.Runtime.InteropServices.Marshal.AllocHGlobal(8);
           try
           {
             var pstatstg = new System.Runtime.InteropServices.ComTypes.STATSTG();
-            System.Runtime.InteropServices.Marshal.StructureToPtr(pcbReadermWrittenmUnused, ptr, true);
+            System.Runtime.InteropServices.Marshal.StructureToPtr(bytesRead, ptr, true);
             try
             {
               oleStream.Stat(out pstatstg, 0);
@@ -614,15 +609,15 @@ namespace TalmeRo.Interop.DataObjects
                   // Asks for no more than the bytes still remaining. The count actually read comes
                   // back through ptr, and only that many bytes are written.
                   oleStream.Read(buffer, remaining < buffer.Length ? (int)remaining : buffer.Length, ptr);
-                  pcbReadermWrittenmUnused = (uint)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(uint));
+                  bytesRead = (uint)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(uint));
                   // A stream that ends before the size it stated reads nothing more.
-                  if (pcbReadermWrittenmUnused == 0)
+                  if (bytesRead == 0)
                   {
                     break;
                   }
 
-                  fileStream.Write(buffer, 0, (int)pcbReadermWrittenmUnused);
-                  remaining -= pcbReadermWrittenmUnused;
+                  fileStream.Write(buffer, 0, (int)bytesRead);
+                  remaining -= bytesRead;
                 }
               }
               else
@@ -637,8 +632,8 @@ namespace TalmeRo.Interop.DataObjects
               while (true)
               {
                 oleStream.Read(buffer, buffer.Length, ptr);
-                pcbReadermWrittenmUnused = (uint)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(uint));
-                totalRead += pcbReadermWrittenmUnused;
+                bytesRead = (uint)System.Runtime.InteropServices.Marshal.PtrToStructure(ptr, typeof(uint));
+                totalRead += bytesRead;
                 if (!IsSmallerThanMaximumLimitSizeInMB(totalRead, maximumLimitSizeInMB))
                 {
                   largeFileNames.Add(fileName);
@@ -646,12 +641,12 @@ namespace TalmeRo.Interop.DataObjects
                   break;
                 }
 
-                if (pcbReadermWrittenmUnused == 0)
+                if (bytesRead == 0)
                 {
                   break;
                 }
 
-                fileStream.Write(buffer, 0, (int)pcbReadermWrittenmUnused);
+                fileStream.Write(buffer, 0, (int)bytesRead);
               }
             }
           }

@@ -151,11 +151,11 @@ namespace TalmeRo.Interop.DataObjects
             // When every path is null, the result is an empty data object rather than a file drop.
             if (attachmentPath.Any(x => x != null))
             {
-                string[] array = attachmentPath.ToArray();
+                string[] files = attachmentPath.ToArray();
                 // autoDelete is false, so disposing the data object leaves the downloaded files in
                 // place.
-                ret = new ZAutoDeleteFileDropDataObject(array, false);
-                ret.SetData(DataFormats.FileDrop, array);
+                ret = new ZAutoDeleteFileDropDataObject(files, false);
+                ret.SetData(DataFormats.FileDrop, files);
             }
             else
             {
@@ -184,7 +184,7 @@ namespace TalmeRo.Interop.DataObjects
         {
             public const string Text = "Text";
             /// <summary>
-            /// Must equal the format name that ZChromeMimeDataObject reads.
+            /// The format name that ZChromeMimeDataObject reads.
             /// </summary>
             public const string ChromiumDataFormat = "Chromium Web Custom MIME Data Format";
             public const string MicrosoftOffice365TextFormatRegex = @"(?i)https:\/\/.+sharepoint\.com\/.+";

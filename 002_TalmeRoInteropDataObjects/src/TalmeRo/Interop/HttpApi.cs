@@ -157,7 +157,7 @@ namespace TalmeRo.Interop
                     IntPtr.Zero,
                     HTTP_SERVICE_CONFIG_ID.HttpServiceConfigUrlAclInfo,
                     pSetBuffer,
-                    Marshal.SizeOf(httpServiceConfigUrlAclSet),
+                    setSize,
                     IntPtr.Zero);
                 if (result != (uint)ErrorCode.NO_ERROR)
                 {
@@ -198,7 +198,7 @@ namespace TalmeRo.Interop
                     IntPtr.Zero,
                     HTTP_SERVICE_CONFIG_ID.HttpServiceConfigUrlAclInfo,
                     pSetBuffer,
-                    Marshal.SizeOf(httpServiceConfigUrlAclSet),
+                    setSize,
                     IntPtr.Zero);
                 if (result != (uint)ErrorCode.NO_ERROR)
                 {
@@ -313,10 +313,9 @@ namespace TalmeRo.Interop
 
                     if (result == (uint)ErrorCode.NO_ERROR)
                     {
-                        var urlAcl = new HTTP_SERVICE_CONFIG_URLACL_SET();
                         // PtrToStructure copies both LPWStr fields into managed strings, so the
                         // result stays valid after pOutputConfig is reallocated or freed.
-                        urlAcl = (HTTP_SERVICE_CONFIG_URLACL_SET)Marshal.PtrToStructure(pOutputConfig, typeof(HTTP_SERVICE_CONFIG_URLACL_SET));
+                        var urlAcl = (HTTP_SERVICE_CONFIG_URLACL_SET)Marshal.PtrToStructure(pOutputConfig, typeof(HTTP_SERVICE_CONFIG_URLACL_SET));
 
                         urlAcls.Add(urlAcl);
                         // An exact query matches at most one reservation, so there is nothing
