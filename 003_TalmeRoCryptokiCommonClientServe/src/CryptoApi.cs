@@ -77,20 +77,20 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
                 // CKA_KEY_TYPE comes back as an unsigned long; the checked cast throws
                 // OverflowException if it exceeds 32 bits, and the catch below turns that into a
                 // CryptographicException.
-                var key_type = (CKK)checked((uint)session.GetAttributeValue(keyHandle, new List<CKA> { CKA.CKA_KEY_TYPE })[0].GetValueAsUlong());
-                Logger.LogInfo($"GetSignatureMechanism keyType: {key_type}");
+                var keyType = (CKK)checked((uint)session.GetAttributeValue(keyHandle, new List<CKA> { CKA.CKA_KEY_TYPE })[0].GetValueAsUlong());
+                Logger.LogInfo($"GetSignatureMechanism keyType: {keyType}");
 
-                List<CKM> supported_mechanisms = slot.GetMechanismList();
+                List<CKM> supportedMechanisms = slot.GetMechanismList();
                 // Only RSA with CKM_RSA_PKCS and EC with CKM_ECDSA are accepted, and only when the
                 // slot lists that mechanism; any other key type or a missing mechanism throws.
-                switch(key_type)
+                switch(keyType)
                 {
-                    case CKK.CKK_RSA when supported_mechanisms.Contains(CKM.CKM_RSA_PKCS):
+                    case CKK.CKK_RSA when supportedMechanisms.Contains(CKM.CKM_RSA_PKCS):
                         return CKM.CKM_RSA_PKCS;
-                    case CKK.CKK_EC when supported_mechanisms.Contains(CKM.CKM_ECDSA):
+                    case CKK.CKK_EC when supportedMechanisms.Contains(CKM.CKM_ECDSA):
                         return CKM.CKM_ECDSA;
                     default:
-                        throw new CryptographicException($"No supported signature mechanism found for key type {key_type}");
+                        throw new CryptographicException($"No supported signature mechanism found for key type {keyType}");
                 }
             }
             catch (Exception e)

@@ -167,9 +167,8 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
                 // generic error response.
                 var action = request.Action.ToUpperInvariant();
 
-                // Upper-casing again is redundant but harmless; the key must match the form stored
-                // at registration.
-                if (!actions.TryGetValue(action.ToUpperInvariant(), out var actionHandler))
+                // The key must match the form stored at registration.
+                if (!actions.TryGetValue(action, out var actionHandler))
                 {
                     return CryptoApiResponse.UnknownAction();
                 }

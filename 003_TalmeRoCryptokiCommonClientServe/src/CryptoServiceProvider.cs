@@ -82,8 +82,7 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
             {
                 // SingleThreaded means the library is initialized without OS locking, so one
                 // instance must not be shared across threads.
-                var lib = factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, path, AppType.SingleThreaded);
-                return lib;
+                return factories.Pkcs11LibraryFactory.LoadPkcs11Library(factories, path, AppType.SingleThreaded);
             };
 
             return libraryLoaderProvider().Load(pkcs11LibraryLoader);

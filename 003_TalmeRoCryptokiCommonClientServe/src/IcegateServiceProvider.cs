@@ -91,10 +91,10 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
 
                         // The certificate's CKA_ID is used to find the matching private key, which
                         // shares the same ID.
-                        var pubickKeyHash =
-                            Pkcs11Utils.GetAttributeAsByteArray(session, certificate, Net.Pkcs11Interop.Common.CKA.CKA_ID);
+                        var publicKeyHash =
+                            Pkcs11Utils.GetAttributeAsByteArray(session, certificate, CKA_ID);
 
-                        var privateKey = Pkcs11Utils.FindObjects(session, CKO_PRIVATE_KEY, Tuple.Create(CKA_ID, pubickKeyHash)).SingleOrDefault() ??
+                        var privateKey = Pkcs11Utils.FindObjects(session, CKO_PRIVATE_KEY, Tuple.Create(CKA_ID, publicKeyHash)).SingleOrDefault() ??
                                          throw new CryptographicException("Cannot find private key for the certificate.");
 
                         var supportedMechanisms = slot.GetMechanismList();
@@ -117,12 +117,12 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
                             var signature = Convert.ToBase64String(session.Sign(mechanism, privateKey, Sha256DigestInfoPrefix.Concat(messageHash).ToArray()));
 
                             // Get public certificate from certificate object 
-                            var public_certificate =
+                            var publicCertificate =
                                 Convert.ToBase64String(Pkcs11Utils.GetAttributeAsByteArray(session, certificate,
                                     CKA_VALUE));
 
                             // Generate and return the signed message bytes
-                            return GetSignedMessageBytes(message, signature, public_certificate);
+                            return GetSignedMessageBytes(message, signature, publicCertificate);
                         }
                     }
                 }
@@ -168,8 +168,7 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
             var ret = new byte[s.Length / 2];
             for (var i = 0; i < ret.Length; i++)
             {
-                var tmp = s.Substring(i * 2, 2);
-                ret[i] = byte.Parse(tmp, NumberStyles.HexNumber, CultureInfo.InvariantCulture);
+                ret[i] = byte.Parse(s.Substring(i * 2, 2), NumberStyles.HexNumber, CultureInfo.InvariantCulture);
             }
             return ret;
         }

@@ -1,4 +1,3 @@
-using TalmeRo.Cryptoki.Common;
 using Net.Pkcs11Interop.Common;
 using System;
 using System.IO;

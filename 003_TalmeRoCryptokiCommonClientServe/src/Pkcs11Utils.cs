@@ -69,11 +69,11 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
             // which this method does not write.
             if (value.Length > 0x7f)
                 throw new InvalidOperationException("Integer is too long.");
-            byte[] o = new byte[value.Length + 2];
-            o[0] = 0x02;
-            o[1] = (byte)value.Length;
-            Array.Copy(value, 0, o, 2, value.Length);
-            return o;
+            byte[] derInteger = new byte[value.Length + 2];
+            derInteger[0] = 0x02;
+            derInteger[1] = (byte)value.Length;
+            Array.Copy(value, 0, derInteger, 2, value.Length);
+            return derInteger;
         }
 
         /// <summary>
@@ -104,8 +104,8 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
                 return false;
             }
 
-            byte[] value2 = new byte[str.Length / 2];
-            for (int i = 0, j = 0; i < value2.Length; i++, j += 2)
+            byte[] bytes = new byte[str.Length / 2];
+            for (int i = 0, j = 0; i < bytes.Length; i++, j += 2)
             {
                 // Fails on the first pair that is not a valid hex byte, leaving value null rather
                 // than partly filled.
@@ -115,10 +115,10 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
                     return false;
                 }
 
-                value2[i] = itemValue;
+                bytes[i] = itemValue;
             }
 
-            value = value2;
+            value = bytes;
             return true;
         }
 

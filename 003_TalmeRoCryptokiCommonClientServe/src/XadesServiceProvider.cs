@@ -1,4 +1,3 @@
-using TalmeRo.Cryptoki.Common.ClientServerApi;
 using Net.Pkcs11Interop.X509Store;
 using System;
 using System.Globalization;
@@ -15,7 +14,7 @@ namespace TalmeRo.Cryptoki.Common.ClientServerApi
         /// </summary>
         public void SignWithSpecificPkcs11LibraryPath(XmlDocument xmlDoc, string libraryPath, string certSerialNumber, IPinProvider pinProvider, XadesSignatureInfo signatureInfo)
         {
-            using (Pkcs11X509Store store = new Net.Pkcs11Interop.X509Store.Pkcs11X509Store(libraryPath, pinProvider))
+            using (Pkcs11X509Store store = new Pkcs11X509Store(libraryPath, pinProvider))
             {
                 SignCore(xmlDoc, store, certSerialNumber, signatureInfo);
             }

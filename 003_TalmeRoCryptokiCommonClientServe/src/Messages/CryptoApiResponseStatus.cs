@@ -1,5 +1,3 @@
-using TalmeRo.Cryptoki.Common.ClientServerApi;
-
 namespace TalmeRo.Cryptoki.Common.ClientServerApi.Messages
 {
     /// <summary>
