@@ -47,7 +47,6 @@ namespace TalmeRo.ApplicationManager.Client
 
             Exception reconstructed = null;
 
-            var typeName = rie?.TypeName ?? string.Empty;
             if (rie.TypeName == typeof(AppManagerInvocationException).FullName)
             {
                 reconstructed = new AppManagerInvocationException(rie.Message, inner);
@@ -59,9 +58,6 @@ namespace TalmeRo.ApplicationManager.Client
 
             // Ugly but workable with .NET Framework.
             var stackTraceStringField = typeof(Exception).GetField("_stackTraceString", BindingFlags.NonPublic | BindingFlags.Instance);
-            stackTraceStringField?.SetValue(reconstructed, rie.StackTrace);
-
-            stackTraceStringField = typeof(Exception).GetField("_stackTraceString", BindingFlags.NonPublic | BindingFlags.Instance);
             stackTraceStringField?.SetValue(reconstructed, rie.StackTrace);
 
             // Copies the remote HResult so callers that test the code see the server value.

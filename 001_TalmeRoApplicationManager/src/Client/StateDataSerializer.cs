@@ -60,7 +60,7 @@ namespace TalmeRo.ApplicationManager.Client
                             // element type.
                             if (reader.TokenType == JsonTokenType.Null)
                             {
-                                elementValue = null!;
+                                elementValue = null;
                                 continue;
                             }
 
@@ -146,9 +146,7 @@ namespace TalmeRo.ApplicationManager.Client
             {
                 ElementType = elementType,
                 ElementValue = elementValue,
-#pragma warning disable CS8653 // A default expression introduces a null value for a type parameter.
                 ChildElements = childElements,
-#pragma warning restore CS8653 // A default expression introduces a null value for a type parameter.
             };
         }
 

@@ -15,15 +15,15 @@ namespace TalmeRo.ApplicationManager.Common
         private readonly IAppManagerAsync appManagerAsync;
         private readonly NamedPipeClientStream pipe;
         private readonly HeaderDelimitedMessageHandler handler;
-        private readonly JsonRpc rcpClient;
+        private readonly JsonRpc rpcClient;
         private bool disposedValue;
 
-        public AsyncAppManagerAdapter(IAppManagerAsync appManagerAsync, NamedPipeClientStream pipe, HeaderDelimitedMessageHandler handler, JsonRpc rcpClient)
+        public AsyncAppManagerAdapter(IAppManagerAsync appManagerAsync, NamedPipeClientStream pipe, HeaderDelimitedMessageHandler handler, JsonRpc rpcClient)
         {
             this.appManagerAsync = appManagerAsync;
             this.pipe = pipe;
             this.handler = handler;
-            this.rcpClient = rcpClient;
+            this.rpcClient = rpcClient;
         }
 
         public void Dispose()
@@ -33,7 +33,7 @@ namespace TalmeRo.ApplicationManager.Common
                 this.disposedValue = true;
                 // Disposed outermost first: the RPC client stops using the handler before the
                 // handler and then the pipe underneath are closed.
-                this.rcpClient?.Dispose();
+                this.rpcClient?.Dispose();
                 this.handler?.Dispose();
                 this.pipe?.Dispose();
             }
