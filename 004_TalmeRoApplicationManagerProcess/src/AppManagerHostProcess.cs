@@ -23,12 +23,12 @@ namespace TalmeRo.ApplicationManager.ProcessHost
             {
                 throw new ArgumentException("Type not found in assembly.");
             }
-            var obj = (T)Activator.CreateInstance(type, true);
-            if (obj == null)
+            var instance = (T)Activator.CreateInstance(type, true);
+            if (instance == null)
             {
                 throw new ArgumentException("Type cannot be instantiated.", nameof(typeName));
             }
-            return obj;
+            return instance;
         }
 
         public Task<Version> GetVersionNumber()
@@ -102,9 +102,9 @@ namespace TalmeRo.ApplicationManager.ProcessHost
                 throw new ArgumentNullException(nameof(stateData));
             }
 
-            var array = (object[])stateData.ToObject();
-            var version = Version.Parse((string)array[0]);
-            var state = array[1];
+            var versionAndState = (object[])stateData.ToObject();
+            var version = Version.Parse((string)versionAndState[0]);
+            var state = versionAndState[1];
             var details = GetUpgradeDetails(assemblyPath, typeName, state);
             if (details == null)
             {

@@ -26,9 +26,8 @@ namespace TalmeRo.ApplicationManager.ProcessHost
 
             this.request = request;
             this.mutexName = "Global\\TalmeRoApplicationManager-" + request.Id;
-            var @new = false;
-            mutex = new Mutex(true, mutexName, out @new);
-            if (!@new)
+            mutex = new Mutex(true, mutexName, out var createdNew);
+            if (!createdNew)
             {
                 Waited = true;
                 try
@@ -56,8 +55,7 @@ namespace TalmeRo.ApplicationManager.ProcessHost
 
         public static AppManagerMutex Obtain(MutexRequest request)
         {
-            var appManagerMutex = new AppManagerMutex(request);
-            return appManagerMutex;
+            return new AppManagerMutex(request);
         }
 
         public void ReleaseIfObtained()

@@ -1,7 +1,6 @@
 using System;
 using System.Threading.Tasks;
 using TalmeRo.ApplicationManager.Common;
-using TalmeRo.ApplicationManager.ProcessHost;
 using StreamJsonRpc;
 
 namespace TalmeRo.ApplicationManager.ProcessHost
