@@ -43,9 +43,7 @@ namespace JALMERIX.OpenIDConnect.Login
                 {
                     throw new IOException(string.Format("File exceeds 10MB limit. Length of File {0}. File {1}", fileStream.Length, path));
                 }
-                var fileUnencryptedLength = (int)fileLength;
-
-                using (MemoryStream memoryBytes = new MemoryStream(fileUnencryptedLength))
+                using (MemoryStream memoryBytes = new MemoryStream((int)fileLength))
                 {
                     await fileStream.CopyToAsync(memoryBytes);
                     plainText = ProtectedData.Unprotect(
